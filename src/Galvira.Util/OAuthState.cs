@@ -1,0 +1,12 @@
+namespace Galvira.Util
+{
+	public enum OAuthState
+	{
+		Null,
+		RequestingTemporaryCredentials,
+		TemporaryCredentials,
+		RequestingToken,
+		Authorized,
+		Disposed
+	}
+}

@@ -1,0 +1,18 @@
+using System.Windows.Forms;
+
+namespace Quatetec.Encryption
+{
+    class Log
+    {
+        static string _text;
+        static public void Add(string text)
+        {
+            _text = _text + text;
+        }
+
+        static public void Write()
+        {
+        }
+    }
+
+}

@@ -1,0 +1,7 @@
+namespace SPMExporter
+{
+    interface IFoo
+    {
+        void Method2(int a, float b, int c);
+    }
+}

@@ -1,0 +1,3 @@
+namespace Galvira.SubWallet.Model
+{
+}

@@ -1,0 +1,560 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Text;
+
+namespace Galvira.Util
+{
+	#region JsonValue
+
+	// A JSON value, which can be a JSON object, array, string, number, true, false, or null.
+	//
+	public class JsonValue
+	{
+		public JsonValue( JsonType nType, object aValue )
+		{
+			m_nType = nType;
+			m_aValue = aValue;
+		}
+
+		public JsonValue( DateTime dt )
+			: this( JsonType.String, JsonParser.DateTimeToString( dt, true ) )
+		{
+		}
+
+		public JsonValue( JsonType nType )
+		{
+			m_nType = nType;
+			switch ( nType )
+			{
+				case JsonType.Object:
+					m_aValue = new Dictionary<string, JsonValue>();
+					break;
+
+				case JsonType.Array:
+					m_aValue = new List<JsonValue>();
+					break;
+
+				case JsonType.String:
+					m_aValue = string.Empty;
+					break;
+
+				case JsonType.Number:
+					m_aValue = double.NaN;
+					break;
+
+				case JsonType.Boolean:
+					m_aValue = false;
+					break;
+
+				case JsonType.Null:
+					// Do nothing
+					break;
+			}
+		}
+
+		public JsonType Type
+		{
+			get { return m_nType; }
+		}
+
+		public object Value
+		{
+			get { return m_aValue; }
+		}
+
+		public JsonValue this[string sName]
+		{
+			// A JSON Object uses Name/Value pairs to store values.
+			get
+			{
+				JsonValue aValue = null;
+				IDictionary<string, JsonValue> aObject;
+				if ( ( aObject = ValueAsObject ) != null )
+					aValue = aObject[ sName ];
+				return aValue;
+			}
+			set
+			{
+				IDictionary<string, JsonValue> aObject;
+				if ( ( aObject = ValueAsObject ) != null )
+					aObject[ sName ] = value;
+			}
+		}
+
+		public JsonValue this[int nIndex]
+		{
+			// A JSON Array is an ordered collection of JsonValues.
+			get
+			{
+				JsonValue aValue = null;
+				JsonValue[] aArray;
+				if ( ( aArray = ValueAsArray ) != null && ( nIndex >= 0 ) && ( nIndex < aArray.Length ) )
+					aValue = aArray[ nIndex ];
+				return aValue;
+			}
+			set
+			{
+				JsonValue[] aArray;
+				if ( ( aArray = ValueAsArray ) != null && ( nIndex >= 0 ) && ( nIndex < aArray.Length ) )
+					aArray[ nIndex ] = value;
+			}
+		}
+
+		public IDictionary<string, JsonValue> ValueAsObject
+		{
+			get { return ( m_nType == JsonType.Object ) ? (IDictionary<string, JsonValue>) m_aValue : null; }
+		}
+
+		public JsonValue[] ValueAsArray
+		{
+			get { return ( m_nType == JsonType.Array ) ? (JsonValue[]) m_aValue : null; }
+		}
+
+		public string ValueAsString
+		{
+			// Strings store atomic char data, e.g. "Hello, world!"
+			get { return m_aValue.ToString(); }
+		}
+
+		public DateTime ValueAsDateTime
+		{
+			get { return JsonParser.StringToDateTime( m_aValue.ToString() ); }
+		}
+
+		public double ValueAsNumber
+		{
+			// Numbers store a double.
+			get { return ( m_nType == JsonType.Number ) ? (double) m_aValue : double.NaN; }
+		}
+
+		public bool ValueAsBoolean
+		{
+			// Booleans store a Boolean value in the range of true and false.
+			get { return ( m_nType == JsonType.Boolean ) ? (bool) m_aValue : false; }
+		}
+
+		public static JsonValue Parse( string sJson )
+		{
+			JsonParser aParser = new JsonParser( sJson );
+			JsonValue aValue = aParser.Parse();
+			aParser.SkipWhitespace();
+			return aValue;
+		}
+
+		public override string ToString()
+		{
+			StringBuilder sb = new StringBuilder();
+
+			string sString = null;
+			string sSep = null;
+
+			switch ( m_nType )
+			{
+				case JsonType.Null:
+					sString = "null";
+					break;
+
+				case JsonType.Object:
+					IDictionary<string, JsonValue> aObject = ValueAsObject;
+					sSep = "";
+					sb.Append( "{ " );
+					foreach ( KeyValuePair<string, JsonValue> aEntry in aObject )
+					{
+						sb.Append( sSep );
+						sb.Append( "\"" );
+						sb.Append( aEntry.Key );
+						sb.Append( "\": " );
+						sb.Append( aEntry.Value.ToString() );
+						sSep = ", ";
+					}
+					sb.Append( " }" );
+					sString = sb.ToString();
+					break;
+
+				case JsonType.Array:
+					JsonValue[] aArray = ValueAsArray;
+					sSep = "";
+					sb.Append( "[ " );
+					for ( int i = 0; i < aArray.Length; i++ )
+					{
+						sb.Append( sSep );
+						sb.Append( aArray[ i ].ToString() );
+						sSep = ", ";
+					}
+					sb.Append( " ]" );
+					sString = sb.ToString();
+					break;
+
+				case JsonType.String:
+					sString = "\"" + ValueAsString + "\"";
+					break;
+
+				case JsonType.Number:
+					sString = ValueAsNumber.ToString();
+					break;
+
+				case JsonType.Boolean:
+					sString = ValueAsBoolean ? "true" : "false";
+					break;
+			}
+
+			return sString;
+		}
+
+		JsonType m_nType;
+		object m_aValue;
+	}
+
+	#endregion
+
+	#region OAuth
+
+	// OAuth
+	//
+	// This is an implementation of the 3-Legged OAuth web authentication protocol, see RFC 5849.
+	//
+	// Essentially the OAuth protocol can be represented by this sequence:
+	//
+	//  1) HTTP POST request for temporary credentials
+	//     (signed with client credentials)
+	//  2) HTTP POST response - temporary credentials
+	//
+	//  3) Launch the resource owner's web browser to visit the authorization endpoint
+	//     (supply the credentials returned in step 2)
+	//  4) Wait for the owner to grant or deny authorization
+	//  5) Redirect to the callback endpoint
+	//
+	//  6) Extract the PIN from callback page's title element (or a similar visual flow)
+	//
+	//  7) HTTP POST request for access token
+	//     (supply the verifier [the PIN], signed with client+temporary credentials)
+	//  8) HTTP POST response - access token
+	//     (may be marked as expired by the server)
+	//
+	//  --- ACCESS TOKEN IS AVAILABLE ---
+	//
+	//  The application may now make API requests to the server.
+	//  If a reply signals a rejected access token:
+	//      DeleteTokenSecret() and attempt reauthorization.
+	//
+	public class OAuth : IDisposable
+	{
+		#region Generic Events
+
+		public event AsyncCompletedEventHandler Authorization;
+
+		protected virtual void OnAuthorization( AsyncCompletedEventArgs e )
+		{
+			if ( Authorization != null )
+				Authorization( this, e );
+		}
+
+		public event AsyncCompletedEventHandler Authorized;
+
+		protected virtual void OnAuthorized( AsyncCompletedEventArgs e )
+		{
+			if ( Authorized != null )
+				Authorized( this, e );
+		}
+
+		public event EventHandler StateChanged;
+
+		protected virtual void OnStateChanged( EventArgs e )
+		{
+			if ( StateChanged != null )
+				StateChanged( this, e );
+		}
+
+		#endregion
+
+		public OAuth( string sClientIdentifier, string sClientSecret, string sTempCredReqEndPoint, string sResOwnerAuthEndPoint, string sTokenReqEndPoint, OAuthSignatureMethod nSignatureMethod )
+		{
+			m_sClientIdentifier = sClientIdentifier;
+			m_sClientSecret = sClientSecret;
+			m_sTempCredReqEndPoint = sTempCredReqEndPoint;
+			m_sResOwnerAuthEndPoint = sResOwnerAuthEndPoint;
+			m_sTokenReqEndPoint = sTokenReqEndPoint;
+			m_nSignatureMethod = nSignatureMethod;
+
+			m_aWebClient = new System.Net.WebClient();
+			m_aWebClient.DownloadStringCompleted += new System.Net.DownloadStringCompletedEventHandler( WebClient_DownloadStringCompleted );
+		}
+
+		public void Dispose()
+		{
+			if ( m_nState != OAuthState.Disposed )
+			{
+				m_sClientIdentifier = null;
+				m_sClientSecret = null;
+				m_sTempCredReqEndPoint = null;
+				m_sResOwnerAuthEndPoint = null;
+				m_sTokenReqEndPoint = null;
+
+				m_aWebClient.Dispose();
+				m_aWebClient = null;
+
+				m_nState = OAuthState.Disposed;
+				m_sCredToken = null;
+				m_sCredSecret = null;
+				m_sCallbackUri = null;
+			}
+		}
+
+		public OAuthState State
+		{
+			get { return m_nState; }
+		}
+
+		public void SetTokenSecret( string sTokenSecret )
+		{
+			if ( sTokenSecret == null )
+				throw new ArgumentNullException();
+
+			string[] vTokenSecret = sTokenSecret.Split( '&' );
+			if ( ( vTokenSecret == null ) || ( vTokenSecret.Length != 2 ) )
+				throw new ArgumentException();
+
+			m_sCredToken = Uri.UnescapeDataString( vTokenSecret[ 0 ] );
+			m_sCredSecret = Uri.UnescapeDataString( vTokenSecret[ 1 ] );
+
+			_SetState( OAuthState.Authorized );
+		}
+
+		public string GetTokenSecret()
+		{
+			if ( m_nState != OAuthState.Authorized )
+				return null;
+
+			string sToken = Uri.EscapeDataString( m_sCredToken );
+			string sSecret = Uri.EscapeDataString( m_sCredSecret );
+			return sToken + "&" + sSecret;
+		}
+
+		public void DeleteTokenSecret()
+		{
+			m_sCredToken = null;
+			m_sCredSecret = null;
+			m_sCallbackUri = null;
+
+			_SetState( OAuthState.Null );
+		}
+
+		public virtual void RequestTemporaryCredentials( string sCallbackUri )
+		{
+			m_sCallbackUri = sCallbackUri;
+
+			m_sCredToken = null;
+			m_sCredSecret = null;
+
+			// 1))  Build a request URI for obtaining temporary credentials,
+			//      and attach an authentication header.
+			//
+			UrlQueryParams sqp = new UrlQueryParams();
+			Authenticate( "POST", m_sTempCredReqEndPoint, sqp );
+			UriBuilder uri = new UriBuilder( m_sTempCredReqEndPoint );
+			uri.Query = sqp.ToString();
+
+			// 2))  Issue the HTTP POST request and wait for a response.
+			//
+			_SetState( OAuthState.RequestingTemporaryCredentials );
+			m_aWebClient.DownloadStringAsync( uri.Uri );
+		}
+
+		public virtual string BuildAuthorizationUrl()
+		{
+			if ( m_nState != OAuthState.TemporaryCredentials )
+				throw new InvalidOperationException();
+
+			// 3))  Build an authorization URL to direct the resource owner's browser.
+			//
+			string sQuery = string.Concat( "oauth_token=", Uri.EscapeDataString( m_sCredToken ) );
+			if ( m_sCallbackUri != null )
+				sQuery = string.Concat( sQuery, "&oauth_callback=", Uri.EscapeDataString( m_sCallbackUri ) );
+
+			UriBuilder uri = new UriBuilder( m_sResOwnerAuthEndPoint );
+			string sQueryTmp = uri.Query;
+			if ( ( sQueryTmp != null ) && ( sQueryTmp.Length > 1 ) )
+				sQueryTmp = string.Concat( sQueryTmp.Substring( 1 ), "&", sQuery );
+			else
+				sQueryTmp = sQuery;
+			uri.Query = sQueryTmp;
+
+			string sUrl = uri.Uri.ToString();
+			return sUrl;
+		}
+
+		// RequestToken (usually requires some form of 'verifier', PIN, authentication code, etc.)
+		//
+		public void RequestToken( string sVerifier )
+		{
+			if ( m_nState != OAuthState.TemporaryCredentials )
+				throw new InvalidOperationException();
+
+			// 7) Request an access token, proving the signature of our temporary credentials.
+			//
+			m_sCallbackUri = null;
+			UrlQueryParams sqp = new UrlQueryParams();
+			if ( sVerifier != null )
+				sqp.Add( "oauth_verifier", sVerifier );
+			Authenticate( "POST", m_sTokenReqEndPoint, sqp );
+			UriBuilder uri = new UriBuilder( m_sTokenReqEndPoint );
+			uri.Query = sqp.ToString();
+
+			// 8) Download the access token (a so-called 'token secret' pair).
+			//
+			_SetState( OAuthState.RequestingToken );
+			m_aWebClient.DownloadStringAsync( uri.Uri );
+		}
+
+		public void Authenticate( string sHttpMethod, string sRequestUri, UrlQueryParams vParams )
+		{
+			if ( m_sCallbackUri != null )
+				vParams.Add( "oauth_callback", m_sCallbackUri );
+
+			vParams.Add( "oauth_consumer_key", m_sClientIdentifier );
+
+			if ( m_sCredToken != null )
+				vParams.Add( "oauth_token", m_sCredToken );
+			vParams.Add( "oauth_signature_method", _GetSignatureMethodString( m_nSignatureMethod ) );
+
+			if ( m_nSignatureMethod != OAuthSignatureMethod.PlainText )
+			{
+				vParams.Add( "oauth_timestamp", "TODO" );
+				vParams.Add( "oauth_nonce", "TODO" );
+			}
+
+			string sSignature = null;
+			if ( m_nSignatureMethod == OAuthSignatureMethod.PlainText )
+			{
+				string sClientSecret = UrlQueryParam.PercentEncode( m_sClientSecret );
+				string sCredSecret = UrlQueryParam.PercentEncode( m_sCredSecret );
+				sSignature = sClientSecret + "&" + sCredSecret;
+			}
+			else
+				throw new NotImplementedException();
+
+			vParams.Add( "oauth_signature", sSignature );
+		}
+
+		public void Cancel()
+		{
+			m_aWebClient.CancelAsync();
+		}
+
+		public bool CheckUnauthorizedError( System.ComponentModel.AsyncCompletedEventArgs e )
+		{
+			// Detect 401 Unauthorized errors and delete stale tokens.
+			//
+			if ( e.Error != null )
+			{
+				System.Net.WebException wexc = e.Error as System.Net.WebException;
+				if ( ( wexc != null ) && ( wexc.Status == System.Net.WebExceptionStatus.ProtocolError ) )
+				{
+					System.Net.HttpWebResponse response = (System.Net.HttpWebResponse) wexc.Response;
+					if ( response.StatusCode == System.Net.HttpStatusCode.Unauthorized )
+					{
+						DeleteTokenSecret();
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		void WebClient_DownloadStringCompleted( object sender, System.Net.DownloadStringCompletedEventArgs e )
+		{
+			if ( ( m_nState != OAuthState.RequestingTemporaryCredentials ) &&
+				 ( m_nState != OAuthState.RequestingToken ) )
+			{
+				return;
+			}
+
+			if ( !e.Cancelled && ( e.Error == null ) && ( e.Result != null ) )
+			{
+				UrlQueryParams qsp = new UrlQueryParams( e.Result );
+				m_sCredToken = qsp.GetValue( "oauth_token" );
+				m_sCredSecret = qsp.GetValue( "oauth_token_secret" );
+
+				switch ( m_nState )
+				{
+					case OAuthState.RequestingTemporaryCredentials:
+						// For OAuth 1.0a
+						if ( qsp.GetValue( "oauth_callback_confirmed" ) == "true" )
+							m_sCallbackUri = null;
+
+						_SetState( OAuthState.TemporaryCredentials );
+						OnAuthorization( e );
+						break;
+
+					case OAuthState.RequestingToken:
+						m_sCallbackUri = null; // needed for Authenticate()
+						_SetState( OAuthState.Authorized );
+						OnAuthorized( e );
+						break;
+				}
+			}
+			else
+			{
+				switch ( m_nState )
+				{
+					case OAuthState.RequestingTemporaryCredentials:
+						// Bail out
+						DeleteTokenSecret();
+						OnAuthorization( e );
+						break;
+
+					case OAuthState.RequestingToken:
+						// back off to temp credentials, user needs to do something
+						m_nState = OAuthState.TemporaryCredentials;
+						OnAuthorization( e );
+						break;
+				}
+			}
+		}
+
+		void _SetState( OAuthState nNewState )
+		{
+			if ( nNewState != m_nState )
+			{
+				m_nState = nNewState;
+				OnStateChanged( EventArgs.Empty );
+			}
+		}
+
+		static string _GetSignatureMethodString( OAuthSignatureMethod nSignatureMethod )
+		{
+			string sString = null;
+			switch ( nSignatureMethod )
+			{
+				case OAuthSignatureMethod.PlainText:
+					sString = "PLAINTEXT";
+					break;
+
+				case OAuthSignatureMethod.HMacSha1:
+					sString = "HMAC-SHA1";
+					break;
+
+				case OAuthSignatureMethod.RsaSha1:
+					sString = "RSA-SHA1";
+					break;
+			}
+			return sString;
+		}
+
+		string m_sClientIdentifier;
+		string m_sClientSecret;
+		string m_sTempCredReqEndPoint;
+		string m_sResOwnerAuthEndPoint;
+		string m_sTokenReqEndPoint;
+		OAuthSignatureMethod m_nSignatureMethod;
+
+		System.Net.WebClient m_aWebClient;
+		OAuthState m_nState;
+		string m_sCredToken;
+		string m_sCredSecret;
+		string m_sCallbackUri;
+	}
+
+	#endregion
+}
