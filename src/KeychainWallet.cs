@@ -6,15 +6,11 @@ using System.IO;
 using Galvira;
 using Galvira.Util;
 using Galvira.AppBase;
-using Galvira.AppBase.Export;
-using Galvira.AppBase.UI;
-using Galvira.AppBase.UI.WinForms;
-using Galvira.SecurityBase.Model;
 using Galvira.Crypto;
 
 using Galvira.SubWallet.Model;
 
-using Quatetec.Encryption.Keychain;
+using static Quatetec.Encryption.Keychain;
 
 namespace Quatetec
 {
@@ -126,7 +122,7 @@ namespace Quatetec
         /// </summary>
         public string Guid
         {
-            get { return m_entry.Guid; }
+            get { return m_entry.GetGuid(); }
         }
 
         /// <summary>

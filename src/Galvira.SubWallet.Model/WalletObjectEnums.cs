@@ -3,6 +3,7 @@ namespace Galvira.SubWallet.Model
 	public enum WalletObjectType
 	{
 		Unknown = 0,
+		ROOT = 1,
 
 		Folder = 2,
 		Table = 3,

@@ -59,6 +59,8 @@ namespace Galvira.Util
 		FindingAllFiles,
 		PushingFile,
 		PullingFile,
-		DeletingFile
+		DeletingFile,
+		Unavailable,
+		RecoveringFiles
 	}
 }

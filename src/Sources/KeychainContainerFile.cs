@@ -381,7 +381,7 @@ namespace Galvira
             }
             if (iExtracted > 0)
             {
-                m_aModifiedTimes.Save(modifiedKeychain: false);
+                m_aModifiedTimes.Save(false);
             }
             DeleteOldFiles(FilePath);
 

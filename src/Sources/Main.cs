@@ -3,8 +3,6 @@ using System;
 using Galvira.AppBase;
 using Galvira.SubWallet.Model;
 using Galvira.SubFileSystem;
-using Galvira.SubWallet.Cipher;
-using Galvira.SubWallet.Query;
 using Galvira.Util;
 using Galvira.BotWallet;      // StateMachine
 using Quatetec;

@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 
 namespace Quatetec.Encryption
@@ -12,6 +13,9 @@ namespace Quatetec.Encryption
 
         static public void Write()
         {
+            if (_text != null)
+                Console.Write(_text);
+            _text = null;
         }
     }
 

@@ -6,10 +6,8 @@ using System.Threading;
 using System.Windows.Forms;
 using Galvira;
 using Galvira.AppBase;
-using Galvira.FileSystem;
 using Galvira.Util;
 using Quatetec;
-using SubFS = Galvira.FileSystem;
 
 
 namespace SPMExporter

@@ -8,7 +8,6 @@ using Quatetec;
 using Galvira.AppBase;
 using Galvira.SubFileSystem;
 using Galvira.Util;
-using Quatetec.Keychain.DLL;
 
 using App = Galvira.AppBase.App;
 using Microsoft.AppCenter.Analytics;
@@ -201,7 +200,7 @@ namespace Galvira
 						:
 					new WalletInfo(this, sFilePath, NTPServerRequest.Get());
 
-			if (aWalletInfo.Create(sPassword) == SubFileResult.Success)
+			if (aWalletInfo.Create(sPassword) == SubFileResult.Ok)
 			{
 				int nIndex = m_vWalletList.BinarySearch(aWalletInfo);
 				if (nIndex >= 0)
@@ -1188,7 +1187,7 @@ namespace Galvira
 			{
 				CloudState aState = m_aCloud.State;
 				if (
-					aState == CloudState.FindingFiles
+					aState == CloudState.FindingAllFiles
 					|| aState == CloudState.PullingFile
 					|| aState == CloudState.PushingFile
 					|| aState == CloudState.DeletingFile

@@ -61,7 +61,7 @@ namespace Galvira.SubWallet.Model
 			get
 			{
 				if (m_aSchema.IsKeychainSchema)
-					return Galvira.Util.Text.Get("SchemaFieldname__" + ColName, null);
+					return Galvira.Util.Txt.Get("SchemaFieldname__" + ColName, null);
 				else
 					return m_sCaption;
 			}

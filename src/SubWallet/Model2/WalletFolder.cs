@@ -8,7 +8,6 @@ using System.Windows.Forms;
 
 using Galvira.Util;
 using Galvira.Crypto;
-using Galvira.SubFS;
 using Galvira.Csv;
 
 using KeychainCategory = Quatetec.Encryption.Keychain.GenericEntry;

@@ -253,7 +253,7 @@ namespace Galvira.SubWallet.Model
 				m_aSearchFolder.DeleteAllObjects();
 			}
 			
-			string  sSearchName = Galvira.Util.Text.Get( "Wallet_SearchFolderName" );
+			string  sSearchName = Galvira.Util.Txt.Get( "Wallet_SearchFolderName" );
 			
 			if (sSearchPattern != null && sSearchPattern != "")
 			{
@@ -731,7 +731,7 @@ namespace Galvira.SubWallet.Model
 		{
 			WalletFolderInfo  aFolderInfo = new WalletFolderInfo();
 			
-			aFolderInfo.Name       = Galvira.Util.Text.Get( "Wallet_SearchFolderName" );
+			aFolderInfo.Name       = Galvira.Util.Txt.Get( "Wallet_SearchFolderName" );
 			aFolderInfo.IconName   = "Search.ico";
 			aFolderInfo.ObjectType = WalletObjectType.Links;
 			
@@ -754,7 +754,7 @@ namespace Galvira.SubWallet.Model
 			{
 				WalletFolderInfo  aFolderInfo = new WalletFolderInfo();
 			
-				aFolderInfo.Name       = Galvira.Util.Text.Get( "Wallet_HistoryFolderName" );
+				aFolderInfo.Name       = Galvira.Util.Txt.Get( "Wallet_HistoryFolderName" );
 				aFolderInfo.IconName   = "History.ico";
 				aFolderInfo.ObjectType = WalletObjectType.Links;
 			
@@ -793,7 +793,7 @@ namespace Galvira.SubWallet.Model
 			{
 				WalletFolderInfo  aFolderInfo = new WalletFolderInfo();
 			
-				aFolderInfo.Name       = Galvira.Util.Text.Get( "Wallet_CategoriesFolderName" );
+				aFolderInfo.Name       = Galvira.Util.Txt.Get( "Wallet_CategoriesFolderName" );
 				aFolderInfo.IconName   = "Categories.ico";
 				aFolderInfo.ObjectType = WalletObjectType.Links;
 			

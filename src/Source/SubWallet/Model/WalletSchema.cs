@@ -103,7 +103,7 @@ namespace Galvira.SubWallet.Model
             get
             {
                 return (this.IsKeychainSchema
-                    ? Text.Get("SchemaEntrytypename__" + m_sName, null)
+                    ? Txt.Get("SchemaEntrytypename__" + m_sName, null)
                     : m_sName);
             }
 
@@ -122,7 +122,7 @@ namespace Galvira.SubWallet.Model
         {
             get { 
                 return (this.IsKeychainSchema
-                    ? Text.Get("SchemaFoldername__" + m_sName, null)
+                    ? Txt.Get("SchemaFoldername__" + m_sName, null)
                     : m_sPresetName);
             }
         }

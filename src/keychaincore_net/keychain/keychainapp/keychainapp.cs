@@ -22,7 +22,7 @@ namespace Quatetec.Encryption
             ((Keychain.GenericEntry)entry).SetData("username", "user@mail.example");
             entry.SetData("password", "123abc098");
             entry.SetData("url", "https://www.amazon.de/");
-            entry.SetUserdata("SomeKey", "SomeValue");
+            entry.SetUserData("SomeKey", "SomeValue");
 
             string json = JsonConvert.SerializeObject(entry);
             Console.WriteLine(json);
