@@ -254,7 +254,7 @@ namespace Quatetec.Encryption
         {
             if (m_data.Length != 0) Array.Clear(m_data, 0, m_data.Length);
             if (m_crypt.Length != 0) Array.Clear(m_crypt, 0, m_crypt.Length);
-            if (m_chunk.Length != 0) Array.Clear(m_chunk, 0, m_chunk.Length);
+            if (m_chunk != null && m_chunk.Length != 0) Array.Clear(m_chunk, 0, m_chunk.Length);
 
 			m_header.realdatasize = 0;
             m_paddedsize = 0;
@@ -452,6 +452,7 @@ namespace Quatetec.Encryption
             m_el.SetIV(m_header.iv);
             m_el.SetSalt(m_header.salt);
             m_el.SetPassword(password);
+            m_password = Encoding.UTF8.GetBytes(password);
         }
         public void SetPassword(byte[] password, bool use_cpassword = false)
         {
