@@ -19,7 +19,9 @@ namespace Galvira.Util {
 
 
         // Root url
-        private string m_sRootUrl = "https://api.onedrive.com/v1.0";
+        private string m_sRootUrl = Galvira.AppBase.App.Singleton.Settings.GetValue("CloudMicrosoft_RootUrl") ?? "https://api.onedrive.com/v1.0";
+        // Login url
+        private string m_sLoginUrl = Galvira.AppBase.App.Singleton.Settings.GetValue("CloudMicrosoft_LoginUrl") ?? "https://login.live.com";
         // JSON folder object
         protected string m_sAppFolderId = "approot";
 
@@ -46,9 +48,9 @@ namespace Galvira.Util {
         /// </summary>
         protected override void SetUrls()
         {
-            m_aUrls["authnz.oauth2.authorize"] = "https://login.live.com/oauth20_authorize.srf";
-            m_aUrls["authnz.oauth2.tokens"] = "https://login.live.com/oauth20_token.srf";
-            m_aUrls["authnz.signout"] = "https://login.live.com/oauth20_logout.srf";
+            m_aUrls["authnz.oauth2.authorize"] = m_sLoginUrl + "/oauth20_authorize.srf";
+            m_aUrls["authnz.oauth2.tokens"] = m_sLoginUrl + "/oauth20_token.srf";
+            m_aUrls["authnz.signout"] = m_sLoginUrl + "/oauth20_logout.srf";
             m_aUrls["res.folder"] = m_sRootUrl  + "/drive/special/";
             
             m_aUrls["res.upload"] = m_sRootUrl  + "/drive/special/";
