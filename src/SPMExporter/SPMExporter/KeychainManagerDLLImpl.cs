@@ -124,20 +124,32 @@ namespace SPMExporter
 		}
 
 		/// <summary>
-		/// Runs the worker until it is done and keeps its result.
+		/// Runs the worker until it is done and keeps its result; a cloud request that failed on the way makes it an error.
 		/// </summary>
-		private int _Run(Worker aWorker)
+		private int _Run(Worker aWorker, Action fnRun = null)
 		{
+			string sError = null;
+			EventHandler<AsyncCompletedEventArgs> fnCompleted = (sender, e) =>
+			{
+				if (e.Error != null)
+					sError = e.Error.Message;
+			};
+			m_aWalletManager.AsyncCompleted += fnCompleted;
 			m_aWorker = aWorker;
 			try
 			{
-				aWorker.Start();
+				(fnRun ?? aWorker.Start)();
 			}
 			finally
 			{
+				m_aWalletManager.AsyncCompleted -= fnCompleted;
 				aWorker.Dispose();
 				m_aWorker = null;
 			}
+			if (aWorker.Cancelled)
+				return _SetResult(Result.Canceled, "Cancelled");
+			if (aWorker.Result == Result.Ok && sError != null)
+				return _SetResult(Result.Error, sError);
 			return _SetResult(aWorker.Result, aWorker.ErrorMessage ?? "");
 		}
 
@@ -152,36 +164,23 @@ namespace SPMExporter
 			if (!m_aWalletManager.CloudAuthorized)
 				return _SetResult(Result.Error, "no_cloud_connection_set_up");
 
-			string sError = "";
-			EventHandler<AsyncCompletedEventArgs> fnCompleted = (sender, e) =>
-			{
-				if (e.Error != null)
-					sError = e.Error.Message;
-				else if (e.Cancelled)
-					sError = "Cancelled";
-			};
-
 			Worker aWorker = new Worker(m_aWalletManager);
 			aWorker.SetWalletInfo(aInfo);
-			aWorker.RegisterCompleteCallbacks();
-			m_aWalletManager.AsyncCompleted += fnCompleted;
-			m_aWorker = aWorker;
-			try
+			return _Run(aWorker, () =>
 			{
-				if (fPush)
-					aWorker.PushWallet();
-				else
-					aWorker.PullWallet();
-			}
-			finally
-			{
-				m_aWalletManager.AsyncCompleted -= fnCompleted;
-				aWorker.UnregisterCompleteCallbacks();
-				m_aWorker = null;
-			}
-			if (aWorker.Cancelled)
-				return _SetResult(Result.Canceled, "Cancelled");
-			return _SetResult(sError == "" ? Result.Ok : Result.Error, sError);
+				aWorker.RegisterCompleteCallbacks();
+				try
+				{
+					if (fPush)
+						aWorker.PushWallet();
+					else
+						aWorker.PullWallet();
+				}
+				finally
+				{
+					aWorker.UnregisterCompleteCallbacks();
+				}
+			});
 		}
 
 		private int _SetResult(Result nResult, string sError)

@@ -294,6 +294,7 @@ namespace Galvira.Util {
 					m_sAccessToken = null;
 				OnCancelledComplete(e);
 			} catch (Exception ex) {
+				App.Singleton.Logging.Exception(ex, "Cloud request completed", true);
 				OnCancelledComplete(new AsyncCompletedEventArgs(ex, false, e.UserState));
 			}
 		}
