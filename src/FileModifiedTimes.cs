@@ -116,7 +116,7 @@ namespace Galvira
 			{
 				string sKey = GetKey(sFilePath);
 				DateTime date = Galvira.Util.JsonParser.StringToDateTime(Galvira.Util.JsonParser.DateTimeToString(value, true));
-				File.SetLastWriteTimeUtc(sFilePath, date);
+				if (File.Exists(sFilePath)) File.SetLastWriteTimeUtc(sFilePath, date);
 
 				// Update our dictionary to reflect the new value
 				FileModifiedTimeInfo info;

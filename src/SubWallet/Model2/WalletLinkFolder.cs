@@ -58,14 +58,15 @@ namespace Galvira.SubWallet.Model
 
 
 		/// <summary>
-		/// Returns the OID of the link whose target was visited least recently.
+		/// Returns the OID of the link whose target was visited least recently (of the same second, the older link).
 		/// </summary>
 		public int FindLeastRecentlyUsed()
 		{
 			WalletLinkObject aOldest = null;
 			foreach ( WalletLinkObject aLink in GetAllLinks() )
 			{
-				if ( aOldest == null || aLink.TargetVisitStamp < aOldest.TargetVisitStamp )
+				if ( aOldest == null || aLink.TargetVisitStamp < aOldest.TargetVisitStamp ||
+					 ( aLink.TargetVisitStamp == aOldest.TargetVisitStamp && aLink.OID < aOldest.OID ) )
 					aOldest = aLink;
 			}
 			return aOldest == null ? WalletModel.INVALIDOID : aOldest.OID;
