@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
 
 namespace Galvira.SubWallet.Model
@@ -22,11 +23,12 @@ namespace Galvira.SubWallet.Model
 		public WalletIconInfo (string sIconName)
 
 		{
+			IconName = sIconName;
 		}
 
 		public int CompareTo(string sCompare)
 		{
-			return 0;
+			return string.Compare(IconName, sCompare, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 
@@ -34,38 +36,62 @@ namespace Galvira.SubWallet.Model
 
 	public class WalletIconInfoList: List<WalletIconInfo>
 	{
-		public WalletIconInfoList(int count)
+		public WalletIconInfoList(int count) : base(count)
 		{
 		}
 
 		public bool Contains (string sName)
 		{
-			return true;
+			return Exists(aInfo => aInfo.CompareTo(sName) == 0);
 		}
 	}
 
 	/////////////////////////////////////////////////////////////////////
 
+	/// <summary>
+	/// An icon library (*.subicl): a ZIP archive of .ico files.
+	/// </summary>
 	public class WalletIconLibrary: IDisposable
 	{
+		private ZipArchive m_aArchive;
+
 		public WalletIconLibrary(string path)
 		{
-			
+			m_aArchive = ZipFile.OpenRead(path);
 		}
 
 		public void Dispose()
 		{
-			
+			m_aArchive.Dispose();
 		}
 
 		public void GetAllIcons(WalletIconInfoList list)
 		{
-			
+			foreach (ZipArchiveEntry aEntry in m_aArchive.Entries)
+			{
+				Icon aIcon = GetIcon(aEntry.FullName);
+				if (aIcon != null)
+				{
+					WalletIconInfo aInfo = new WalletIconInfo(aEntry.FullName);
+					aInfo.Icon = aIcon;
+					list.Add(aInfo);
+				}
+			}
 		}
 
 		public Icon GetIcon(string sName)
 		{
-			return null;
+			ZipArchiveEntry aEntry = m_aArchive.GetEntry(sName);
+			if (aEntry == null || !sName.EndsWith(".ico", StringComparison.OrdinalIgnoreCase))
+				return null;
+
+			using (Stream aStream = aEntry.Open())
+			{
+				MemoryStream aCopy = new MemoryStream();
+				aStream.CopyTo(aCopy);
+				aCopy.Position = 0;
+				return WalletIcons.LoadIcon(aCopy);
+			}
 		}
 	}
 
