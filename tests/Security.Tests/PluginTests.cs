@@ -377,6 +377,7 @@ namespace Security.Tests
 
 			File.WriteAllBytes(sLocal, vbLocal);
 			m_aPlugin.OnEntrySaved(P(sLocal));
+			Thread.Sleep(100);
 			m_aPlugin.OnEntrySaved(P(sLocal));
 			File.SetLastWriteTimeUtc(sCloud, DateTime.UtcNow.AddSeconds(-5));
 			Assert.NotNull(UpdateList());
