@@ -27,7 +27,7 @@ namespace Galvira.AppBase
 			m_vbXorKey = vbXorKey;
 		}
 
-		public static string ComputeHash(byte[] vbHash, byte[] vbXorKey)
+		private static string ComputeHash(byte[] vbHash, byte[] vbXorKey)
 		{
 			StringBuilder sb = new StringBuilder();
 			for (int i = 0; i < vbHash.Length; i++)

@@ -448,11 +448,6 @@ namespace Quatetec.Encryption
                 Touch();
             }
 
-            public Dictionary<string, string> GetUserData()
-            {
-                return m_vUserData;
-            }
-
             public void SetUserData(string sKey, string sValue)
             {
                 m_vUserData[sKey] = sValue;
