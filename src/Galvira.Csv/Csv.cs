@@ -114,12 +114,13 @@ namespace Galvira.Csv
 
 	public class CsvReader
 	{
-		private CsvFile m_aFile;
 		private TextReader m_aReader;
 
+		/// <summary>
+		/// A reader of the format aFile names (ASV, the only one).
+		/// </summary>
 		public CsvReader(CsvFile aFile, TextReader aReader)
 		{
-			m_aFile = aFile;
 			m_aReader = aReader;
 		}
 
@@ -161,12 +162,13 @@ namespace Galvira.Csv
 
 	public class CsvWriter
 	{
-		private CsvFile m_aFile;
 		private TextWriter m_aWriter;
 
+		/// <summary>
+		/// A writer of the format aFile names (ASV, the only one).
+		/// </summary>
 		public CsvWriter(CsvFile aFile, TextWriter aWriter)
 		{
-			m_aFile = aFile;
 			m_aWriter = aWriter;
 		}
 

@@ -115,10 +115,9 @@ namespace Quatetec.Encryption
             m_vEntries = new Dictionary<string, GenericEntry>();
             foreach (string sGuid in GetEntryFileGuids())
             {
-                GenericEntry aEntry;
-                if (!vMeta.TryGetValue(sGuid, out aEntry))
-                    aEntry = new GenericEntry(GenericEntry.EntryType.Password, sGuid);
-                aEntry = GenericEntry.Create(aEntry.Type, sGuid, aEntry);
+                GenericEntry aMeta;
+                vMeta.TryGetValue(sGuid, out aMeta);
+                GenericEntry aEntry = GenericEntry.Create(sGuid, aMeta);
                 aEntry.Keychain = this;
                 m_vEntries[sGuid] = aEntry;
 
@@ -292,7 +291,6 @@ namespace Quatetec.Encryption
                 : this(nType, System.Guid.NewGuid().ToString())
             {
                 m_fLoaded = true;
-                m_fDirty = true;
                 Touch();
             }
 
@@ -303,8 +301,12 @@ namespace Quatetec.Encryption
                 m_sGuid = sGuid;
             }
 
-            internal static GenericEntry Create(EntryType nType, string sGuid, GenericEntry aMeta)
+            /// <summary>
+            /// An entry of the type and with the meta data the header keeps for it (none: a password entry).
+            /// </summary>
+            internal static GenericEntry Create(string sGuid, GenericEntry aMeta)
             {
+                EntryType nType = aMeta == null ? EntryType.Password : aMeta.Type;
                 GenericEntry aEntry;
                 if (nType == EntryType.Password)
                     aEntry = new PasswordEntry(sGuid);
@@ -312,8 +314,11 @@ namespace Quatetec.Encryption
                     aEntry = new BankAccountEntry(sGuid);
                 else
                     aEntry = new GenericEntry(nType, sGuid);
-                aEntry.m_sTitle = aMeta.m_sTitle;
-                aEntry.LastModified = aMeta.LastModified;
+                if (aMeta != null)
+                {
+                    aEntry.m_sTitle = aMeta.m_sTitle;
+                    aEntry.LastModified = aMeta.LastModified;
+                }
                 return aEntry;
             }
 
