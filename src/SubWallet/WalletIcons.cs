@@ -130,7 +130,7 @@ namespace Galvira.SubWallet.Model
 			m_sUserIconsPath  = sUserIconsPath;
 			m_vIconLibs       = new ArrayList();
 
-			foreach (string sFileName in Directory.GetFiles(sInstallPath, ICONLIBPATTERN))
+			foreach (string sFileName in sInstallPath == null ? new string[0] : Directory.GetFiles(sInstallPath, ICONLIBPATTERN))
 			{
 				WalletIconLibrary aLibrary = new WalletIconLibrary(sFileName);
 				m_vIconLibs.Add(aLibrary);
@@ -407,7 +407,7 @@ namespace Galvira.SubWallet.Model
 
 		private Icon _GetIcon(string sIconName)
 		{
-			Icon aIcon = _LoadIcon(Path.Combine(m_sUserIconsPath, sIconName));
+			Icon aIcon = m_sUserIconsPath == null ? null : _LoadIcon(Path.Combine(m_sUserIconsPath, sIconName));
 			
 			if (aIcon == null)
 			{

@@ -78,8 +78,10 @@ namespace Security.Tests
 			Assert.Equal(new[] { "Money", "Shopping" }, vCategories.Select(a => a.Name).ToArray());
 			Assert.Equal(new[] { "Amazon", "eBay" }, vCategories[1].GetAllObjects(true).Select(a => a.Name).ToArray());
 
-			WalletObject aFound = aWallet.Search("BUYER@mail").GetAllObjects(false).Cast<WalletLinkObject>().Single().LinkTarget as WalletObject;
+			WalletLinkObject aLink = aWallet.Search("BUYER@mail").GetAllObjects(false).Cast<WalletLinkObject>().Single();
+			WalletObject aFound = aLink.LinkTarget as WalletObject;
 			Assert.Equal("eBay", aFound.Name);
+			Assert.Equal("eBay", aLink.Name);
 
 			KeychainWalletRecordObject aRecord = (KeychainWalletRecordObject)aFound;
 			aRecord["password"] = "changed";

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 
+using Galvira;
 using Galvira.SubFileSystem;
 using Galvira.SubWallet.Model;
 using Xunit;
@@ -77,6 +78,22 @@ namespace Security.Tests
 			aWallet.Visit(aNote);
 			Assert.Equal(32, aWallet.HistoryFolder.GetAllObjects(false).Single().Icon.Width);
 			Assert.Single(aWallet.GetAllIcons(), a => a.IconName == "Stored.ico");
+
+			// The app's own model has neither an install folder nor a user icon folder.
+			TestApp.Start().Settings.SetValue("WalletManager_CloudService", "NONE");
+			WalletManager aManager = new WalletManager(fnAction => fnAction());
+			aManager.RefreshWalletList();
+			WalletInfo aInfo = aManager.CreateWallet("Icons_" + Guid.NewGuid().ToString("N") + ".wlt", "pw");
+			WalletFolder aPasswords = Main.Wallet.RootFolder.GetAllSubFolders(true).Single(a => a.Name == "Passwords");
+			WalletObject aNew = aPasswords.CreateObject();
+			aNew.IconName = "Missing.ico";
+			aPasswords.Objects.InsertObject(aNew);
+			aInfo.Close(false);
+			Assert.Equal(SubFileResult.Ok, aInfo.Open("pw"));
+			WalletObject aRecord = Main.Wallet.RootFolder.GetAllSubFolders(true).Single(a => a.Name == "Passwords").GetAllObjects(false).Single();
+			Assert.Equal(32, Main.Wallet.RootFolder.Icon.Width);
+			Assert.Equal(32, aRecord.Icon.Height);
+			aInfo.Close(false);
 		}
 	}
 }

@@ -171,14 +171,16 @@ namespace Security.Tests
 			NewRecord(aBanks, "Current", "DE34");
 
 			WalletLinkFolder aFound = aWallet.Search("savings");
-			Assert.Equal(aSavings.OID, ((WalletLinkObject)aFound.GetAllObjects(false).Single()).TargetOID);
+			WalletObject aLink = aFound.GetAllObjects(false).Single();
+			Assert.Equal(aSavings.OID, ((WalletLinkObject)aLink).TargetOID);
+			Assert.Equal("Savings", aLink.Name);
 
 			for (int i = 0; i < 22; i++)
 				aWallet.Visit(NewRecord(aBanks, "Visited " + i, ""));
 			aWallet.Visit(aSavings);
 			Assert.Equal(20, aWallet.HistoryFolder.Objects.Count);
 			Assert.Single(Directory.GetFiles(TestApp.AppData, aWallet.SubFile.FileGuid + ".history"));
-			Assert.Contains(aWallet.HistoryFolder.GetAllObjects(false), a => ((WalletLinkObject)a).TargetOID == aSavings.OID);
+			Assert.Equal("Savings", aWallet.HistoryFolder.GetAllObjects(false).Single(a => ((WalletLinkObject)a).TargetOID == aSavings.OID).Name);
 
 			string sHtml = Path.Combine(TestApp.Root, m_sFileName + ".html");
 			aWallet.ExportHTML(sHtml, aWallet.RootFolder);

@@ -26,6 +26,13 @@ namespace Galvira.SubWallet.Model
 		}
 
 
+		// A link has no name of its own: it shows its target's name.
+		protected override string OnGetDefaultObjectName()
+		{
+			return null;
+		}
+
+
 		protected override void OnInitTableSchema( CsvTable aCsvTable )
 		{
 			aCsvTable.AddColumn( WalletLinkObject.COLNAME_TARGETOID );
