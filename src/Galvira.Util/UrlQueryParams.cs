@@ -63,6 +63,11 @@ namespace Galvira.Util
 			m_vParams.Add(new UrlQueryParam { Name = sName, Value = sValue });
 		}
 
+		public IEnumerable<UrlQueryParam> Params
+		{
+			get { return m_vParams; }
+		}
+
 		public string GetValue(string sName)
 		{
 			UrlQueryParam aParam = m_vParams.Find(a => a.Name == sName);

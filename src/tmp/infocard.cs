@@ -420,16 +420,30 @@ namespace Galvira.Util
 
 			if ( m_nSignatureMethod != OAuthSignatureMethod.PlainText )
 			{
-				vParams.Add( "oauth_timestamp", "TODO" );
-				vParams.Add( "oauth_nonce", "TODO" );
+				vParams.Add( "oauth_timestamp", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() );
+				vParams.Add( "oauth_nonce", Guid.NewGuid().ToString( "N" ) );
 			}
 
 			string sSignature = null;
+			string sClientSecret = UrlQueryParam.PercentEncode( m_sClientSecret );
+			string sCredSecret = UrlQueryParam.PercentEncode( m_sCredSecret );
 			if ( m_nSignatureMethod == OAuthSignatureMethod.PlainText )
 			{
-				string sClientSecret = UrlQueryParam.PercentEncode( m_sClientSecret );
-				string sCredSecret = UrlQueryParam.PercentEncode( m_sCredSecret );
 				sSignature = sClientSecret + "&" + sCredSecret;
+			}
+			else if ( m_nSignatureMethod == OAuthSignatureMethod.HMacSha1 )
+			{
+				// RFC 5849 3.4: sign the method, the base URL and the sorted parameters of the query and the request.
+				Uri aUri = new Uri( sRequestUri );
+				List<UrlQueryParam> vAll = new List<UrlQueryParam>( new UrlQueryParams( aUri.Query.TrimStart( '?' ) ).Params );
+				vAll.AddRange( vParams.Params );
+				vAll.RemoveAll( a => a.Name == "oauth_signature" );
+				List<string[]> vPairs = vAll.ConvertAll( a => new string[] { UrlQueryParam.PercentEncode( a.Name ), UrlQueryParam.PercentEncode( a.Value ) } );
+				vPairs.Sort( ( a, b ) => a[ 0 ] != b[ 0 ] ? string.CompareOrdinal( a[ 0 ], b[ 0 ] ) : string.CompareOrdinal( a[ 1 ], b[ 1 ] ) );
+				string sParams = string.Join( "&", vPairs.ConvertAll( a => a[ 0 ] + "=" + a[ 1 ] ) );
+				string sBase = sHttpMethod.ToUpperInvariant() + "&" + UrlQueryParam.PercentEncode( aUri.GetLeftPart( UriPartial.Path ) ) + "&" + UrlQueryParam.PercentEncode( sParams );
+				using ( System.Security.Cryptography.HMACSHA1 aHmac = new System.Security.Cryptography.HMACSHA1( Encoding.ASCII.GetBytes( sClientSecret + "&" + sCredSecret ) ) )
+					sSignature = Convert.ToBase64String( aHmac.ComputeHash( Encoding.ASCII.GetBytes( sBase ) ) );
 			}
 			else
 				throw new NotImplementedException();

@@ -1,3 +1,5 @@
+using System;
+using System.Security.Cryptography;
 using System.Text;
 
 using Galvira.Util;
@@ -27,7 +29,7 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void U3_DropboxOAuth_ConnectsAndSignsPlainText()
+		public void U3_OAuth_DropboxSignsPlainText_OthersSignHmacSha1()
 		{
 			DropboxOAuth aOAuth = new DropboxOAuth("app-key", "app-secret");
 
@@ -43,6 +45,25 @@ namespace Security.Tests
 			Assert.Equal("PLAINTEXT", vParams.GetValue("oauth_signature_method"));
 			Assert.Equal("app-secret&s%26c", vParams.GetValue("oauth_signature"));
 			Assert.Contains("oauth_signature=app-secret%26s%2526c", vParams.ToString());
+
+			OAuth aHmacOAuth = new OAuth("ck", "cs&x", "", "", "", OAuthSignatureMethod.HMacSha1);
+			aHmacOAuth.SetTokenSecret("tk&ts");
+			vParams = new UrlQueryParams();
+			vParams.Add("b", "2 3");
+			aHmacOAuth.Authenticate("GET", "http://example.com/api", vParams);
+
+			string sTimestamp = vParams.GetValue("oauth_timestamp");
+			string sNonce = vParams.GetValue("oauth_nonce");
+			Assert.InRange(long.Parse(sTimestamp), DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 300, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 300);
+			Assert.NotEqual("TODO", sNonce);
+			string sBase = "GET&http%3A%2F%2Fexample.com%2Fapi&b%3D2%25203%26oauth_consumer_key%3Dck%26oauth_nonce%3D" + sNonce +
+				"%26oauth_signature_method%3DHMAC-SHA1%26oauth_timestamp%3D" + sTimestamp + "%26oauth_token%3Dtk";
+			using (HMACSHA1 aHmac = new HMACSHA1(Encoding.ASCII.GetBytes("cs%26x&ts")))
+				Assert.Equal(Convert.ToBase64String(aHmac.ComputeHash(Encoding.ASCII.GetBytes(sBase))), vParams.GetValue("oauth_signature"));
+
+			UrlQueryParams vSecond = new UrlQueryParams();
+			aHmacOAuth.Authenticate("GET", "http://example.com/api", vSecond);
+			Assert.NotEqual(sNonce, vSecond.GetValue("oauth_nonce"));
 		}
 	}
 }
