@@ -106,7 +106,7 @@ namespace Galvira.AppBase
 		{
 			get
 			{
-                return m_aAssemblyName.VersionCompatibility.ToString();
+                return m_aAssemblyName.Version.ToString();
             }
 		}
 
@@ -491,7 +491,7 @@ namespace Galvira.AppBase
 				}
 				else
 				{
-					sDocumentsPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+					sDocumentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 					if (sDocumentsPath == null || sDocumentsPath == "")
 					{
 						try

@@ -29,7 +29,7 @@ namespace Galvira.Util
 		private int m_nBufGauge;
 
 		// Total bytes hashed
-		private int m_nTotalBytes;
+		private long m_nTotalBytes;
 
 		public Hash()
 		{

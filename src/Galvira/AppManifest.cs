@@ -88,6 +88,7 @@ namespace Galvira.AppBase
 					string id = (string)aSpmRegKey.GetValue("Language");
 					if (id != null && id != "")
 						sLanguageId = id;
+					aSpmRegKey.Close();
 				}
 
 				return sLanguageId.ToLower();
@@ -196,8 +197,9 @@ namespace Galvira.AppBase
 				}
 				sGeneration = sProdId[i] + sGeneration;
 			}
-			int iGeneration = -1;
-			int.TryParse(sGeneration, out iGeneration);
+			int iGeneration;
+			if (!int.TryParse(sGeneration, out iGeneration))
+				iGeneration = -1;
 			return iGeneration;
 		} // GetGenerationByProdId
 
@@ -247,7 +249,7 @@ namespace Galvira.AppBase
 				aSpmRegKey = Registry.CurrentUser.OpenSubKey(sSpmKeyPath, bWriteable);
 				if (aSpmRegKey == null)
 				{
-					Registry.CurrentUser.CreateSubKey(sSpmKeyPath);
+					Registry.CurrentUser.CreateSubKey(sSpmKeyPath).Close();
 					aSpmRegKey = Registry.CurrentUser.OpenSubKey(sSpmKeyPath, bWriteable);
 				}
 			}
@@ -285,6 +287,7 @@ namespace Galvira.AppBase
 					sGUID = Guid.NewGuid().ToString();
 					aSpmRegKey.SetValue("GUID", sGUID);
 				}
+				aSpmRegKey.Close();
 
 				return sGUID;
 			}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text;
+using Newtonsoft.Json;
 
 namespace Galvira.Util
 {
@@ -32,7 +33,7 @@ namespace Galvira.Util
 					break;
 
 				case JsonType.Array:
-					m_aValue = new List<JsonValue>();
+					m_aValue = new JsonValue[0];
 					break;
 
 				case JsonType.String:
@@ -71,7 +72,7 @@ namespace Galvira.Util
 				JsonValue aValue = null;
 				IDictionary<string, JsonValue> aObject;
 				if ( ( aObject = ValueAsObject ) != null )
-					aValue = aObject[ sName ];
+					aObject.TryGetValue( sName, out aValue );
 				return aValue;
 			}
 			set
@@ -162,9 +163,8 @@ namespace Galvira.Util
 					foreach ( KeyValuePair<string, JsonValue> aEntry in aObject )
 					{
 						sb.Append( sSep );
-						sb.Append( "\"" );
-						sb.Append( aEntry.Key );
-						sb.Append( "\": " );
+						sb.Append( JsonConvert.ToString( aEntry.Key ) );
+						sb.Append( ": " );
 						sb.Append( aEntry.Value.ToString() );
 						sSep = ", ";
 					}
@@ -187,11 +187,11 @@ namespace Galvira.Util
 					break;
 
 				case JsonType.String:
-					sString = "\"" + ValueAsString + "\"";
+					sString = JsonConvert.ToString( ValueAsString );
 					break;
 
 				case JsonType.Number:
-					sString = ValueAsNumber.ToString();
+					sString = ValueAsNumber.ToString( System.Globalization.CultureInfo.InvariantCulture );
 					break;
 
 				case JsonType.Boolean:
@@ -278,7 +278,7 @@ namespace Galvira.Util
 			m_nSignatureMethod = nSignatureMethod;
 
 			m_aWebClient = new System.Net.WebClient();
-			m_aWebClient.DownloadStringCompleted += new System.Net.DownloadStringCompletedEventHandler( WebClient_DownloadStringCompleted );
+			m_aWebClient.UploadStringCompleted += new System.Net.UploadStringCompletedEventHandler( WebClient_UploadStringCompleted );
 		}
 
 		public void Dispose()
@@ -358,7 +358,7 @@ namespace Galvira.Util
 			// 2))  Issue the HTTP POST request and wait for a response.
 			//
 			_SetState( OAuthState.RequestingTemporaryCredentials );
-			m_aWebClient.DownloadStringAsync( uri.Uri );
+			m_aWebClient.UploadStringAsync( uri.Uri, "POST", "" );
 		}
 
 		public virtual string BuildAuthorizationUrl()
@@ -404,7 +404,7 @@ namespace Galvira.Util
 			// 8) Download the access token (a so-called 'token secret' pair).
 			//
 			_SetState( OAuthState.RequestingToken );
-			m_aWebClient.DownloadStringAsync( uri.Uri );
+			m_aWebClient.UploadStringAsync( uri.Uri, "POST", "" );
 		}
 
 		public void Authenticate( string sHttpMethod, string sRequestUri, UrlQueryParams vParams )
@@ -476,7 +476,7 @@ namespace Galvira.Util
 			return false;
 		}
 
-		void WebClient_DownloadStringCompleted( object sender, System.Net.DownloadStringCompletedEventArgs e )
+		void WebClient_UploadStringCompleted( object sender, System.Net.UploadStringCompletedEventArgs e )
 		{
 			if ( ( m_nState != OAuthState.RequestingTemporaryCredentials ) &&
 				 ( m_nState != OAuthState.RequestingToken ) )
@@ -520,7 +520,7 @@ namespace Galvira.Util
 
 					case OAuthState.RequestingToken:
 						// back off to temp credentials, user needs to do something
-						m_nState = OAuthState.TemporaryCredentials;
+						_SetState( OAuthState.TemporaryCredentials );
 						OnAuthorization( e );
 						break;
 				}

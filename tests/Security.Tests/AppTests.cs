@@ -50,6 +50,7 @@ namespace Security.Tests
 			AppManifest aManifest = TestApp.Start().Manifest;
 			Assert.Equal(700, aManifest.GetGenerationByProdId("SPM700"));
 			Assert.Equal("SPM", aManifest.GetProdBaseId("spm700"));
+			Assert.Equal(TestApp.Start().AssemblyName.Version.ToString(), TestApp.Start().AppBuild);
 
 			AppArgs aArgs = new AppArgs(new[] { "-Portable", "-SpmLanguage", "de", "file.spm" });
 			Assert.True(aArgs.GetBoolOption("-Portable"));

@@ -1,8 +1,12 @@
 using System;
+using System.Globalization;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 
 using Galvira.Util;
+using Quatetec.Helper;
 using Xunit;
 
 namespace Security.Tests
@@ -17,6 +21,37 @@ namespace Security.Tests
 			Assert.Equal("eBay", aValue["name"].ValueAsString);
 			Assert.Equal(3, aValue["tags"].ValueAsArray.Length);
 			Assert.Equal("{ \"name\": \"eBay\", \"tags\": [ 1, true, null ] }", aValue.ToString());
+			Assert.Null(aValue["missing"]);
+
+			JsonValue aList = new JsonValue(JsonType.Array);
+			Assert.Null(aList[0]);
+			Assert.Equal("[  ]", aList.ToString());
+
+			JsonValue aObject = new JsonValue(JsonType.Object);
+			aObject["say \"hi\""] = new JsonValue(JsonType.String, "C:\\Temp \"new\"\n");
+			aObject["size"] = new JsonValue(JsonType.Number, 1.5);
+			CultureInfo aCulture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				JsonValue aParsed = JsonValue.Parse(aObject.ToString());
+				Assert.Equal("C:\\Temp \"new\"\n", aParsed["say \"hi\""].ValueAsString);
+				Assert.Equal(1.5, aParsed["size"].ValueAsNumber);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = aCulture;
+			}
+		}
+
+		[Fact]
+		public void WebHelper_QueryValues_KeepTheirEqualsSigns()
+		{
+			var vQuery = WebHelper.ParseQueryString("https://host/path?code=YWI=&note=a%20b&flag");
+			Assert.Equal("YWI=", vQuery["code"]);
+			Assert.Equal("a b", vQuery["note"]);
+			Assert.Equal("", vQuery["flag"]);
+			Assert.Equal("x=y", WebHelper.ParseQueryStringDictionary("?state=x=y")["state"]);
 		}
 
 		[Fact]
@@ -64,6 +99,24 @@ namespace Security.Tests
 			UrlQueryParams vSecond = new UrlQueryParams();
 			aHmacOAuth.Authenticate("GET", "http://example.com/api", vSecond);
 			Assert.NotEqual(sNonce, vSecond.GetValue("oauth_nonce"));
+
+			// The temporary credentials are asked for with the method they are signed with.
+			string sServer = "http://127.0.0.1:" + TestCloud.FreePort() + "/";
+			HttpListener aListener = new HttpListener();
+			aListener.Prefixes.Add(sServer);
+			aListener.Start();
+			OAuth aRequesting = new OAuth("ck", "cs", sServer + "request_token", sServer + "authorize", sServer + "access_token", OAuthSignatureMethod.HMacSha1);
+			ManualResetEvent aAnswered = new ManualResetEvent(false);
+			aRequesting.Authorization += (sender, e) => aAnswered.Set();
+			aRequesting.RequestTemporaryCredentials(null);
+			HttpListenerContext aContext = aListener.GetContext();
+			Assert.Equal("POST", aContext.Request.HttpMethod);
+			byte[] vbAnswer = Encoding.ASCII.GetBytes("oauth_token=tt&oauth_token_secret=ts");
+			aContext.Response.OutputStream.Write(vbAnswer, 0, vbAnswer.Length);
+			aContext.Response.Close();
+			Assert.True(aAnswered.WaitOne(TimeSpan.FromSeconds(10)));
+			Assert.Equal(OAuthState.TemporaryCredentials, aRequesting.State);
+			aListener.Stop();
 		}
 	}
 }

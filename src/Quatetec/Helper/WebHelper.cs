@@ -64,7 +64,7 @@ namespace Quatetec.Helper
 
             foreach (string vp in Regex.Split(s, "&"))
             {
-                string[] singlePair = Regex.Split(vp, "=");
+                string[] singlePair = vp.Split(new char[] { '=' }, 2);
                 if (singlePair.Length == 2)
                 {
                     nvc.Add(singlePair[0], Uri.UnescapeDataString(singlePair[1]));
@@ -91,7 +91,7 @@ namespace Quatetec.Helper
 
             foreach (string vp in Regex.Split(s, "&"))
             {
-                string[] singlePair = Regex.Split(vp, "=");
+                string[] singlePair = vp.Split(new char[] { '=' }, 2);
                 if (singlePair.Length == 2)
                 {
                     nvc[singlePair[0]] = Uri.UnescapeDataString(singlePair[1]);
@@ -217,10 +217,10 @@ namespace Quatetec.Helper
 
             WebHeaderCollection requestHeaders = new WebHeaderCollection();
             requestHeaders[HttpRequestHeader.Host] = requestUri.Host + ":" + requestUri.Port;
-            requestHeaders[HttpRequestHeader.Connection] = "keep-alive";
+            requestHeaders[HttpRequestHeader.Connection] = "close";
             requestHeaders[HttpRequestHeader.AcceptEncoding] = "deflate";
             requestHeaders[HttpRequestHeader.CacheControl] = "max-age=0";
-            requestHeaders[HttpRequestHeader.Connection] = "keep-alive";
+            requestHeaders[HttpRequestHeader.Connection] = "close";
             requestHeaders[HttpRequestHeader.UserAgent] = App.Singleton.Manifest.AppBaseName + "/" + App.Singleton.AppBuild;
 
 
@@ -237,7 +237,7 @@ namespace Quatetec.Helper
                 {
                     
                     sslStream.AuthenticateAsClient(requestUri.Host, null,
-                                                    SslProtocols.Tls,false);
+                                                    SslProtocols.None,false);
 
                     sRequest = sRequesType + " " + requestUri.PathAndQuery + " HTTP/1.0\r\n" + requestHeaders;
                     
