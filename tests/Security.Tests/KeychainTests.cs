@@ -183,7 +183,7 @@ namespace Security.Tests
 				Assert.Contains("\"userdata\":{\"SomeKey\":\"SomeValue\"}", sJson);
 
 				KeychainApp.Test_JSON2();
-				Assert.Contains("buyer@mail.example: buyer@mail.example", ConsoleOutput.Of(KeychainApp.Test_JSON3));
+				Assert.Contains("buyer@mail.example: geldbesitzer", ConsoleOutput.Of(KeychainApp.Test_JSON3));
 				Assert.Empty(Directory.GetFileSystemEntries("."));
 			}
 		}
@@ -206,6 +206,53 @@ namespace Security.Tests
 				File.WriteAllText("test_cpp", "Encrypted elsewhere.");
 				KeychainApp.EncryptFile("test_cpp", "ruckedigu");
 				Assert.Equal(0, KeychainApp.Test_Decrypt_CPP_Encrypted_File());
+			}
+		}
+
+		private static EncryptedContainer OpenContainer(string sPath, string sPassword)
+		{
+			EncryptedContainer ec = new EncryptedContainer();
+			ec.Create();
+			ec.Path = sPath;
+			ec.Prefetch();
+			ec.SetPassword(Encoding.UTF8.GetBytes(sPassword), false);
+			Assert.Equal(0, ec.Open());
+			return ec;
+		}
+
+		[Fact]
+		public void K8_OpenedContainer_SavesAgain_LegacyContainer_ChangesPassword()
+		{
+			using (TempFolder aTemp = new TempFolder())
+			{
+				File.WriteAllText("plain", "Some data.");
+				KeychainApp.EncryptFile("plain", "pw");
+				OpenContainer("plain.enc", "pw").Close();
+				Assert.Equal("Some data.", Encoding.UTF8.GetString(OpenContainer("plain.enc", "pw").GetData()));
+
+				// An EC02 container: its key is derived with SHA-1.
+				byte[] vbData = Encoding.UTF8.GetBytes("Legacy data.");
+				EncryptionLayer el = new EncryptionLayer();
+				el.Init();
+				el.UseSha1();
+				el.SetPassword(Encoding.UTF8.GetBytes("old"));
+				byte[] vbSalt = el.GetSalt();
+				byte[] vbIV = el.GetIV();
+				byte[] vbCrypt = el.Encrypt(vbData, vbData.Length);
+				using (BinaryWriter aWriter = new BinaryWriter(File.Create("legacy.enc")))
+				{
+					aWriter.Write(Encoding.ASCII.GetBytes("EC02"));
+					foreach (int n in new[] { 0, 132, vbData.Length, 1000 })
+						aWriter.Write(n);
+					aWriter.Write(vbSalt);
+					aWriter.Write(vbIV);
+					aWriter.Write(System.Security.Cryptography.SHA256.Create().ComputeHash(vbData));
+					aWriter.Write(new byte[16]);
+					aWriter.Write(vbCrypt);
+				}
+				EncryptedContainer aLegacy = OpenContainer("legacy.enc", "old");
+				Assert.Equal(0, aLegacy.ChangePassword(Encoding.UTF8.GetBytes("new")));
+				Assert.Equal("Legacy data.", Encoding.UTF8.GetString(OpenContainer("legacy.enc", "new").GetData()));
 			}
 		}
 

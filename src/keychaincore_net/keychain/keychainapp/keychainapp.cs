@@ -67,7 +67,7 @@ namespace Quatetec.Encryption
             entry2.Title = "eBay";
             entry2.SetData("username", "buyer@mail.example");
             entry2.SetData("password", "geldbesitzer");
-            Console.WriteLine(entry2.GetData("username", "") + ": " + entry2.GetData("username", ""));
+            Console.WriteLine(entry2.GetData("username", "") + ": " + entry2.GetData("password", ""));
         }
 
         public static void Test_CPassword()

@@ -130,7 +130,7 @@ namespace Quatetec.Encryption
 			}
 			else
 			{
-				Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(password, m_salt);
+				Rfc2898DeriveBytes pdb = new Rfc2898DeriveBytes(password, m_salt, m_rounds);
 				m_enc.Key = pdb.GetBytes(m_enc.KeySize / 8);
 			}
 		}
@@ -252,8 +252,8 @@ namespace Quatetec.Encryption
 
         public void Reset()
         {
-            if (m_data.Length != 0) Array.Clear(m_data, 0, m_data.Length);
-            if (m_crypt.Length != 0) Array.Clear(m_crypt, 0, m_crypt.Length);
+            if (m_data != null && m_data.Length != 0) Array.Clear(m_data, 0, m_data.Length);
+            if (m_crypt != null && m_crypt.Length != 0) Array.Clear(m_crypt, 0, m_crypt.Length);
             if (m_chunk != null && m_chunk.Length != 0) Array.Clear(m_chunk, 0, m_chunk.Length);
 
 			m_header.realdatasize = 0;
@@ -263,7 +263,7 @@ namespace Quatetec.Encryption
 
         public int FixSize(int originalsize)
         {
-            return ((originalsize - 1) / 32 + 1) * 32;
+            return ((originalsize + 31) / 32) * 32;
         }
 
 		public int Rounds
@@ -519,6 +519,7 @@ namespace Quatetec.Encryption
 			
 			// Reset the content after verification and so on
 			m_el.Reset();
+			m_header.magic = Encoding.UTF8.GetBytes("EC03");	// Reset derives the new key with SHA256, as EC03 does
 			
 			// Write new password and resave
 			m_header.iv = m_el.GetIV();
@@ -587,6 +588,7 @@ namespace Quatetec.Encryption
             {
                 m_header.realdatasize = m_data.Length;
 				m_paddedsize = FixSize(m_header.realdatasize);
+                SetPassword(m_password);	// Encrypt and Decrypt clear the key and IV after each use
                 m_crypt = m_el.Encrypt(m_data, m_data.Length);
 
                 WriteHeader(fs);
