@@ -132,7 +132,7 @@ namespace Galvira
 				else
 				{
 					info = m_vModifiedTimes[sKey];
-					if (info.Modified != value)
+					if (info.Modified != date)
 					{
 						info.PrevLocalModified = info.Modified;
 						info.Modified = date;

@@ -154,7 +154,7 @@ namespace Galvira
 
             if (sFileName.LastIndexOf('_') != sKeychainName.Length)
             {
-                return 0;
+                return null;
             }
 
             // String muss finishen
@@ -307,15 +307,18 @@ namespace Galvira
             m_vEntries = new Dictionary<string, KeychainContainerFileEntry>();
             int iExtracted = 0;
             int vInitFileEntriesCount = -1;
+            BinaryReader reader = null;
             try
             {
-                BinaryReader reader = new BinaryReader(new FileStream(this.FilePath, FileMode.Open));
+                reader = new BinaryReader(new FileStream(this.FilePath, FileMode.Open));
                 int l_offset = BitConverter.ToInt32(reader.ReadBytes(4), 0);
                 byte[] byteArray = reader.ReadBytes(l_offset);
                 JsonValue[] vInitFileEntries = JsonValue.Parse(Encoding.UTF8.GetString(byteArray)).ValueAsArray;
                 if (vInitFileEntries == null)
                 {
 					Galvira.AppBase.App.Singleton.Logging.Message("Error loading init file header. No Array");
+                    reader.Close();
+                    m_vEntries = null;
                     return false;
                 }
 
@@ -377,6 +380,9 @@ namespace Galvira
             catch (Exception ex)
             {
                 App.Singleton.Logging.Exception(ex, "Cannot read or open init file.", true);
+                if (reader != null)
+                    reader.Close();
+                m_vEntries = null;
                 return false;
             }
             if (iExtracted > 0)
@@ -519,12 +525,19 @@ namespace Galvira
                             iError++; 
                         }
                     } while (iError < 3);
+                    if (iError == 3)
+                        throw new IOException("Cannot read entry " + s);
                 }
                 writer.Close();
             }
             catch (IOException ex)
             {
                 App.Singleton.Logging.Exception(ex, "Cannot write init file.", true);
+                if (writer != null)
+                {
+                    writer.Close();
+                    File.Delete(sNewFilePath);      // its offsets would not match its header
+                }
                 m_vEntries = null;
                 return false;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -252,6 +253,12 @@ namespace Security.Tests
 			Assert.True(-1 == m_aPlugin.MergeKeychainAttachments(P("K"), P("[]"), P("[\"" + vsGuids[1] + "\"]")), Error);
 			Assert.Equal(new[] { "K_" + vsGuids[1] + ".bin" }, CloudFiles("K_*.bin"));
 			Assert.Equal(CloudFiles("K_*.bin"), LocalFiles("K_*.bin"));
+
+			// Without a list of attachment entries the attachments of all entries are kept.
+			SwitchDevice();
+			Assert.Equal(-1, m_aPlugin.MergeKeychainEntries(P("K"), P("[]")));
+			Assert.Equal(-1, m_aPlugin.MergeKeychainAttachments(P("K"), P("[]"), IntPtr.Zero));
+			Assert.Equal(2, CloudFiles("K_*.bin").Length);
 		}
 
 		[Fact]
@@ -311,7 +318,55 @@ namespace Security.Tests
 			new Timer(_ => m_aPlugin.Cancel(), null, 1000, Timeout.Infinite);
 			Assert.Null(UpdateList());
 			Assert.Equal(0, m_aPlugin.GetLastResultCode());
+
+			m_aPlugin = NewPlugin();
+			Assert.Null(UpdateList());
+			Assert.Equal(4, m_aPlugin.GetLastResultCode());
 			aSilent.Stop();
+		}
+
+		[Fact]
+		public void DeleteWallet_AlsoFromTheCloud()
+		{
+			Connect();
+			WalletInfo aWallet = Main.WalletManager.CreateWallet("W.wlt", "pw");
+			aWallet.Close(false);
+			Assert.NotNull(UpdateList());
+			AsyncCompletedEventArgs aCompleted = null;
+			ManualResetEvent aDone = new ManualResetEvent(false);
+			Main.WalletManager.AsyncCompleted += (sender, e) => { aCompleted = e; aDone.Set(); };
+			Assert.True(Main.WalletManager.CloudStartPushFile(aWallet));
+			Assert.True(aDone.WaitOne(TimeSpan.FromSeconds(30)));
+			Assert.Equal(new[] { "W.wlt" }, CloudFiles("W*"));
+
+			aDone.Reset();
+			Main.WalletManager.DeleteWallet(aWallet, true);
+			Assert.True(aDone.WaitOne(TimeSpan.FromSeconds(30)));
+			Assert.Null(aCompleted.Error);
+			Assert.Empty(CloudFiles("W*"));
+			Assert.Empty(LocalFiles("W*"));
+		}
+
+		[Fact]
+		public void Container_OfItsOwnKeychain_WholeOrNone()
+		{
+			NewKeychain("K", 10);
+			File.WriteAllText(Path.Combine(TestApp.Keychains, "K_X_1234567890.entries"), "the container of keychain K_X");
+			Main.WalletManager.RefreshWalletList();
+			KeychainInfo aInfo = (KeychainInfo)Main.WalletManager.FindWallet("K.spm");
+			KeychainContainerFile aContainer = new KeychainContainerFile(aInfo, Main.WalletManager.ModifiedTimes);
+
+			using (new FileStream(aInfo.GetLocalFiles()[3], FileMode.Open, FileAccess.Read, FileShare.None))
+				Assert.False(aContainer.CreateFile());
+			Assert.Equal(new[] { "K_X_1234567890.entries" }, LocalFiles("*.entries"));
+
+			Assert.True(aContainer.CreateFile());
+			Assert.Equal(2, LocalFiles("*.entries").Length);
+
+			File.WriteAllBytes(aContainer.FilePath, new byte[] { 2, 0, 0, 0, (byte)'{', (byte)'}' });
+			KeychainContainerFile aRead = new KeychainContainerFile(aInfo, Main.WalletManager.ModifiedTimes, null, KeychainContainerFile.GetTimestampFromFilename(aContainer.FileName, "K").Value);
+			Assert.False(aRead.ExtractEntries());
+			Assert.False(aRead.ExtractEntries());
 		}
 
 		[Fact]
@@ -391,6 +446,13 @@ namespace Security.Tests
 			NewKeychain("K", 1);
 			Assert.Equal(-1, m_aPlugin.MergeKeychainEntries(P("K"), P("[]")));
 			Assert.Single(CloudFiles("K_*.entries"));
+
+			// The same time set again leaves the quick save as it was.
+			DateTime tSaved = new DateTime(2026, 5, 6, 7, 8, 9, DateTimeKind.Utc).AddTicks(1234);
+			Main.WalletManager.ModifiedTimes[sLocal] = tSaved.AddSeconds(-10);
+			Main.WalletManager.ModifiedTimes[sLocal] = tSaved;
+			Main.WalletManager.ModifiedTimes[sLocal] = tSaved;
+			Assert.True(Main.WalletManager.ModifiedTimes.WasLocalQuickSave(sLocal));
 		}
 	}
 }

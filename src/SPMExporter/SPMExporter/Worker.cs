@@ -323,6 +323,8 @@ namespace SPMExporter
 			}
 			if (_shouldStop)
 				m_iResult = Result.Canceled;
+			else if (!m_bIsCompleted)
+				m_iResult = Result.Timeout;
 
 			FinishAction();
 			Galvira.AppBase.App.Singleton.Logging.Info("worker thread: terminating.");
@@ -757,7 +759,7 @@ namespace SPMExporter
 
 		override protected void FinishAction()
 		{
-			if (Cancelled)
+			if (Cancelled && m_aTempCloud != null)
 			{
 				m_aTempCloud.Cancel();
 			}

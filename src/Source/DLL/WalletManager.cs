@@ -176,7 +176,8 @@ namespace Galvira
 					}
 					else
 					{
-						m_aCloud.DeleteFile(sFilePath);
+						m_aCloudWalletInfo = aWalletInfo;
+						m_aCloud.DeleteFile(aWalletInfo.FileName);
 					}
 				}
 
@@ -613,7 +614,7 @@ namespace Galvira
 				string sAttachmentGuid = GetAttachmentGuidFromFilename(aCloudFile.FileName, aInfo.WalletName);
 
 				if (vDeletedEntries.Contains(sAttachmentGuid) ||
-					(!vAttachmentEntries.Contains(sAttachmentGuid)))
+					(vAttachmentEntries != null && !vAttachmentEntries.Contains(sAttachmentGuid)))
 				{
 					m_vFilesToDelete.Add(aCloudFile.FileName);
 					continue;
@@ -649,7 +650,7 @@ namespace Galvira
 
 				// if the cloud list doesn't contain this local file then this is a new item and we are uploading it
 				if (!m_vCloudFiles.ContainsKey(sLocalEntryFile) &&
-					vAttachmentEntries.Contains(sLocalAttachmentGuid))
+					(vAttachmentEntries == null || vAttachmentEntries.Contains(sLocalAttachmentGuid)))
 				{
 					m_vFilesToPush.Add(sLocalEntryFilename);
 				}
@@ -775,6 +776,7 @@ namespace Galvira
 							}
 						}
 					}
+					r.Close();
 				}
 			}
 			catch (Exception ex)
@@ -1441,8 +1443,8 @@ namespace Galvira
 						}
 						else
 						{
-							Analytics.TrackEvent("Cloud_PushFileCompleted_OnErrorOrCancel", new Dictionary<string, string> { { ("current file"), e.CloudFile.FileName } });
-							App.Singleton.Logging.Message("Cloud_PushFileCompleted_OnErrorOrCancel " + e.CloudFile.FileName + " but list is empty");
+							Analytics.TrackEvent("Cloud_PushFileCompleted_OnErrorOrCancel", new Dictionary<string, string> { { ("current file"), (e.CloudFile == null ? "null" : e.CloudFile.FileName) } });
+							App.Singleton.Logging.Message("Cloud_PushFileCompleted_OnErrorOrCancel " + (e.CloudFile == null ? "null" : e.CloudFile.FileName) + " but list is empty");
 						}
 
 						if (!CloudStartMergeKeychainEntries())

@@ -207,7 +207,7 @@ namespace Galvira.Util {
         private void _FindFileByName(string sFilename) {
             SetupWebClientAuthHeaders();
 			m_sFilenameToFind = sFilename;
-            string sUri = m_sRootUrl + "/drive/special/approot:/" + m_sFilenameToFind;
+            string sUri = m_sRootUrl + "/drive/special/approot:/" + UrlQueryParam.PercentEncode(m_sFilenameToFind);
 			m_sCurrentAction = "FIND_FILE";
             _DownloadString(new Uri(sUri), "FIND_FILE");
         }
@@ -231,7 +231,7 @@ namespace Galvira.Util {
 
         private void _DeleteFile_DeleteFile() {
             SetupWebClientAuthHeaders();
-            string sUri = m_sRootUrl + "/drive/special/approot:/" + m_sFileNameToDelete;
+            string sUri = m_sRootUrl + "/drive/special/approot:/" + UrlQueryParam.PercentEncode(m_sFileNameToDelete);
             _UploadString(new Uri(sUri), "DELETE", "", "DELETE_FILE");
         }
 
