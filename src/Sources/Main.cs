@@ -68,6 +68,7 @@ namespace Galvira
         {
             g_aWallet = Wallet.CreateWallet(g_aModel, aSubFile, Path.GetFileNameWithoutExtension(aSubFile.Filename));
             g_aWallet.CreateDefaultContent();
+            g_aKeychainInfo = null;
         }
 
         public static void OpenModel(SubFile aSubFile)

@@ -84,6 +84,7 @@ namespace Galvira
                 if (ModifiedTimeUTC != m_tModifiedTime)
                 {
                     m_aManager.ModifiedTimes[m_sFilePath] = ModifiedTimeUTC;
+                    m_tModifiedTime = ModifiedTimeUTC;
                     m_aManager.NotifyWalletInfoChanged(this);
                 }
             }
@@ -116,7 +117,7 @@ namespace Galvira
         {
             get
             {
-                return m_sFilePath != null && m_sFilePath != "" && Path.GetExtension(m_sFilePath) == Main.WALLETSUFFIX;
+                return m_sFilePath != null && m_sFilePath != "" && Path.GetExtension(m_sFilePath).ToLower() == Main.WALLETSUFFIX;
             }
         }
         public bool IsEsf

@@ -341,6 +341,7 @@ namespace Galvira.SubWallet.Model
 			try
 			{
 				File.Delete(Path.Combine(m_sUserIconsPath, sIconName));
+				m_vaIcons.Remove(sIconName);
 				return true;		 
 			}
 			catch (Exception) {};

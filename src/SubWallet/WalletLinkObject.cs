@@ -14,6 +14,8 @@ namespace Galvira.SubWallet.Model
 		internal const string COLNAME_TARGETVISITSTAMP = "TargetVisitStamp"; // When was the link target last accessed?
 
 		private IWalletObject m_aLinkTarget;
+		private Icon m_aTargetIcon;		// the icon that m_aIcon shows with the shortcut drawn on it
+		private Icon m_aIcon;
 
 		/////////////////////////////////////////////////////////////////
 
@@ -111,6 +113,8 @@ namespace Galvira.SubWallet.Model
 			get
 			{
 				Icon aIcon = this.Folder.Wallet.GetIcon(this);
+				if (aIcon == m_aTargetIcon)
+					return m_aIcon;
 
 				Icon aShortcutIcon = WalletIcons.GetManifestIcon(WalletIcons.ICONNAME_SHORTCUT);
 
@@ -120,9 +124,11 @@ namespace Galvira.SubWallet.Model
 					g.DrawIcon(aShortcutIcon, 0, 0);
 				}
 
-				aIcon = Icon.FromHandle(aBitmap.GetHicon());
+				m_aIcon = Icon.FromHandle(aBitmap.GetHicon());
+				aBitmap.Dispose();
+				m_aTargetIcon = aIcon;
 
-				return aIcon;
+				return m_aIcon;
 			}
 		}
 

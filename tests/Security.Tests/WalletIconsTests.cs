@@ -76,7 +76,9 @@ namespace Security.Tests
 			WalletFolder aPlain = aWallet.Folders.Create(new WalletFolderInfo { Name = "Plain", ObjectType = WalletObjectType.Folder, ParentOID = 0 });
 			Assert.Same(aIcons.GetDefaultIcon(WalletObjectType.Folder), aWallet.GetIcon(aPlain));
 			aWallet.Visit(aNote);
-			Assert.Equal(32, aWallet.HistoryFolder.GetAllObjects(false).Single().Icon.Width);
+			WalletObject aLink = aWallet.HistoryFolder.GetAllObjects(false).Single();
+			Assert.Equal(32, aLink.Icon.Width);
+			Assert.Same(aLink.Icon, aLink.Icon);
 			Assert.Single(aWallet.GetAllIcons(), a => a.IconName == "Stored.ico");
 
 			// The app's own model has neither an install folder nor a user icon folder.

@@ -98,6 +98,19 @@ namespace Security.Tests
 
 			Assert.Equal(SubFileResult.PasswordIncorrect, m_aInfo.Open("pw"));
 			Assert.Equal(SubFileResult.Ok, m_aInfo.Open("new"));
+
+			// A folder db that can't be read is an error, and closing writes nothing over it.
+			m_aInfo.Close(false);
+			SubFile aFile = new SubFile();
+			aFile.Select(m_aInfo.FilePath);
+			aFile.Open("new");
+			using (StreamWriter aWriter = new StreamWriter(aFile.RootDir.GetEntry("_Folders").OpenWrite()))
+				aWriter.Write("zero\x1F-1\x1FRoot\x1F\x1F" + (int)WalletObjectType.Folder + "\x1E");
+			aFile.Close();
+			byte[] vbFile = File.ReadAllBytes(m_aInfo.FilePath);
+			Assert.Throws<InvalidDataException>(() => m_aInfo.Open("new"));
+			m_aInfo.Close(false);
+			Assert.Equal(vbFile, File.ReadAllBytes(m_aInfo.FilePath));
 		}
 
 		[Fact]
@@ -182,6 +195,12 @@ namespace Security.Tests
 			Assert.Single(Directory.GetFiles(TestApp.AppData, aWallet.SubFile.FileGuid + ".history"));
 			Assert.Equal("Savings", aWallet.HistoryFolder.GetAllObjects(false).Single(a => ((WalletLinkObject)a).TargetOID == aSavings.OID).Name);
 
+			SubFile aFile = new SubFile();
+			aFile.Create(Path.Combine(TestApp.Root, Guid.NewGuid().ToString("N") + ".wlt"), 512, "pw", 0, Guid.Empty, 0, SubFileCipher.Rijndael256Sha256);
+			Wallet aNoHistory = Wallet.CreateWallet(new WalletModel(null, null, null, null), aFile, "No history");
+			aNoHistory.Visit(NewRecord(NewRecordFolder(aNoHistory, "Banks"), "Savings", "CH12"));
+			Assert.Null(aNoHistory.HistoryFolder);
+
 			string sHtml = Path.Combine(TestApp.Root, m_sFileName + ".html");
 			aWallet.ExportHTML(sHtml, aWallet.RootFolder);
 			string sPage = File.ReadAllText(sHtml);
@@ -205,8 +224,12 @@ namespace Security.Tests
 			aField.ColName = "IBAN";
 			aField.Caption = "Account number";
 			aUser.Fields.Add(aField);
+			aUser.Fields.Add(new WalletSchemaField(aUser) { ColName = "PIN", Caption = "PIN", Type = WalletFieldType.Token, MaxLength = 6 });
+			aUser.Fields.Add(new WalletSchemaField(aUser) { ColName = "Kind", Caption = "Kind", Type = WalletFieldType.Choice });
 			Assert.True(aModel.Schemas.AddUserSchema(aUser));
-			Assert.NotNull(new WalletModel(null, null, sUserSchemas, null).Schemas.GetSchema(aUser.SchemaGUID));
+			WalletSchema aRead = new WalletModel(null, null, sUserSchemas, null).Schemas.GetSchema(aUser.SchemaGUID);
+			Assert.Equal(6, aRead.Fields.Cast<WalletSchemaField>().Single(a => a.ColName == "PIN").MaxLength);
+			Assert.Empty(aRead.Fields.Cast<WalletSchemaField>().Single(a => a.ColName == "Kind").Choices);
 			Assert.True(Main.Model.Schemas.AddUserSchema(aUser) == false);
 
 			aWallet.SaveSchema(aUser);
@@ -216,6 +239,20 @@ namespace Security.Tests
 
 			aModel.Schemas.DeleteUserSchema(aUser);
 			Assert.Null(new WalletModel(null, null, sUserSchemas, null).Schemas.GetSchema(aUser.SchemaGUID));
+		}
+
+		[Fact]
+		public void RecordsLoadedAsNew_TwiceIntoOneFolder_GetTheirOwnOids()
+		{
+			WalletRecordFolder aBanks = NewRecordFolder(Main.Wallet, "Banks");
+			NewRecord(aBanks, "Savings", "CH12");
+			MemoryStream aTable = new MemoryStream();
+			aBanks.SaveTable(aTable);
+
+			WalletRecordFolder aCopies = NewRecordFolder(Main.Wallet, "Copies");
+			aCopies.LoadTable(new MemoryStream(aTable.ToArray()), true);
+			aCopies.LoadTable(new MemoryStream(aTable.ToArray()), true);
+			Assert.Equal(2, aCopies.GetAllObjects(false).Select(a => a.OID).Distinct().Count());
 		}
 
 		[Fact]

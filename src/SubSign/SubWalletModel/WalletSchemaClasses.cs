@@ -251,10 +251,12 @@ namespace Galvira.SubWallet.Model
 			if (m_nType == WalletFieldType.Choice)
 			{
 				m_vsChoices = new ArrayList();
+				bool fNoChoices = aXmlReader.IsStartElement("Choices") && aXmlReader.IsEmptyElement;
 				aXmlReader.ReadStartElement("Choices");
 				while (aXmlReader.IsStartElement("Choice"))
 					m_vsChoices.Add(aXmlReader.ReadElementString());
-				aXmlReader.ReadEndElement();
+				if (!fNoChoices)
+					aXmlReader.ReadEndElement();
 			}
 
 			aXmlReader.ReadEndElement();
@@ -272,7 +274,9 @@ namespace Galvira.SubWallet.Model
             aXmlWriter.WriteElementString("Visible", XmlConvert.ToString(m_fVisible));
 
 			if (m_nType == WalletFieldType.Text || m_nType == WalletFieldType.Password || 
-				m_nType == WalletFieldType.Number || m_nType == WalletFieldType.Decimal)
+				m_nType == WalletFieldType.Number || m_nType == WalletFieldType.Decimal || 
+				m_nType == WalletFieldType.Token || m_nType == WalletFieldType.Multiline ||
+				m_nType == WalletFieldType.URL || m_nType == WalletFieldType.EMail || m_nType == WalletFieldType.Phone)
 			{
 				if (m_nMinLength != 0)
 					aXmlWriter.WriteElementString("MinLength", XmlConvert.ToString(m_nMinLength));
@@ -302,7 +306,7 @@ namespace Galvira.SubWallet.Model
 			if (m_nType == WalletFieldType.Choice)
 			{
 				aXmlWriter.WriteStartElement("Choices");
-				foreach (string sChoice in m_vsChoices)
+				foreach (string sChoice in Choices)
 					aXmlWriter.WriteElementString("Choice", sChoice);
 				aXmlWriter.WriteEndElement();
 			}

@@ -295,6 +295,8 @@ namespace Galvira.SubWallet.Model
 			
 			if (m_aHistoryFolder == null){ _ProcureHistoryFolder(); }
 
+			if (m_aHistoryFolder == null){ return; }	// (the model keeps no history)
+
 			
 			// Find this object in the history folder...
 			
@@ -828,7 +830,7 @@ namespace Galvira.SubWallet.Model
 				
 				m_aFolders.Read( aExternalFile );
 			}
-			catch { return; }
+			catch (Exception ex) { throw new InvalidDataException( "The wallet's folders cannot be read.", ex ); }
 			finally
 			{
 				aExternalFile.Close();
@@ -1125,7 +1127,7 @@ namespace Galvira.SubWallet.Model
 			aWriter.Write( ".parent" );
 			aWriter.Write( "{" );
 			aWriter.Write(   "font-size: x-small;" );
-			aWriter.Write(   "font-weigth: normal;" );
+			aWriter.Write(   "font-weight: normal;" );
 			aWriter.Write(   "margin-top: 0pt;" );
 			aWriter.Write(   "margin-bottom: 0pt;" );
 			aWriter.Write( "}" );
@@ -1142,7 +1144,7 @@ namespace Galvira.SubWallet.Model
 			aWriter.Write( ".sub" );
 			aWriter.Write( "{" );
 			aWriter.Write(   "font-size: x-small;" );
-			aWriter.Write(   "font-weigth: normal;" );
+			aWriter.Write(   "font-weight: normal;" );
 			aWriter.Write(   "margin-top: 0pt;" );
 			aWriter.Write(   "margin-bottom: 0pt;" );
 			aWriter.Write( "}" );
@@ -1150,7 +1152,7 @@ namespace Galvira.SubWallet.Model
 			aWriter.Write( ".notes" );
 			aWriter.Write( "{" );
 			aWriter.Write(   "background: #FDFFE1;" );
-			aWriter.Write(   "font-weigth: normal;" );
+			aWriter.Write(   "font-weight: normal;" );
 			aWriter.Write(   "margin-top: 6pt;" );
 			aWriter.Write(   "margin-bottom: 0pt;" );
 			aWriter.Write(   "margin-left: 12pt;" );

@@ -352,7 +352,7 @@ namespace Galvira.SubWallet.Model
             }
             if (bEnsureNewOID)
             {
-                nOID = nOID + 123456;
+                nOID = WalletModel.GenerateOID();
             }
             m_nOID = nOID;
             int nUpdateStamp = Txt.TryParseInt32(m_aCsvRecord[1], -1);
