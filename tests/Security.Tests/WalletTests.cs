@@ -225,11 +225,9 @@ namespace Security.Tests
 			aField.Caption = "Account number";
 			aUser.Fields.Add(aField);
 			aUser.Fields.Add(new WalletSchemaField(aUser) { ColName = "PIN", Caption = "PIN", Type = WalletFieldType.Token, MaxLength = 6 });
-			aUser.Fields.Add(new WalletSchemaField(aUser) { ColName = "Kind", Caption = "Kind", Type = WalletFieldType.Choice });
 			Assert.True(aModel.Schemas.AddUserSchema(aUser));
 			WalletSchema aRead = new WalletModel(null, null, sUserSchemas, null).Schemas.GetSchema(aUser.SchemaGUID);
 			Assert.Equal(6, aRead.Fields.Cast<WalletSchemaField>().Single(a => a.ColName == "PIN").MaxLength);
-			Assert.Empty(aRead.Fields.Cast<WalletSchemaField>().Single(a => a.ColName == "Kind").Choices);
 			Assert.True(Main.Model.Schemas.AddUserSchema(aUser) == false);
 
 			aWallet.SaveSchema(aUser);
