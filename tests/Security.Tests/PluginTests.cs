@@ -334,7 +334,7 @@ namespace Security.Tests
 			Assert.NotNull(UpdateList());
 			AsyncCompletedEventArgs aCompleted = null;
 			ManualResetEvent aDone = new ManualResetEvent(false);
-			Main.WalletManager.AsyncCompleted += (sender, e) => { aCompleted = e; aDone.Set(); };
+			Main.WalletManager.AsyncCompleted += (sender, e) => { if (!(e is Galvira.Util.CloudFindAllFilesAsyncCompletedEventArgs)) { aCompleted = e; aDone.Set(); } };
 			Assert.True(Main.WalletManager.CloudStartPushFile(aWallet));
 			Assert.True(aDone.WaitOne(TimeSpan.FromSeconds(30)));
 			Assert.Equal(new[] { "W.wlt" }, CloudFiles("W*"));

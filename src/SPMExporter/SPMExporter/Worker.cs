@@ -467,6 +467,8 @@ namespace SPMExporter
 
 		void WalletManager_AsyncCompleted(object sender, System.EventArgs e)
 		{
+			if (e is CloudFindAllFilesAsyncCompletedEventArgs)
+				return;		// the list asked for before this merge completes after its WalletListChanged
 			if (e is CloudPullFileAsyncCompletedEventArgs)
 			{
 				CloudPullFileAsyncCompletedEventArgs ea = (e as CloudPullFileAsyncCompletedEventArgs);
