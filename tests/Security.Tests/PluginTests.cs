@@ -322,7 +322,10 @@ namespace Security.Tests
 			m_aPlugin = NewPlugin();
 			Assert.Null(UpdateList());
 			Assert.Equal(4, m_aPlugin.GetLastResultCode());
+			ManualResetEvent aLate = new ManualResetEvent(false);
+			Main.WalletManager.AsyncCompleted += (sender, e) => aLate.Set();
 			aSilent.Stop();
+			Assert.True(aLate.WaitOne(TimeSpan.FromSeconds(30)));
 		}
 
 		[Fact]

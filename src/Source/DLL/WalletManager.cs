@@ -844,7 +844,7 @@ namespace Galvira
 					{
 						fLoop = true;
 
-						System.Threading.Thread.Sleep(500);
+						System.Threading.Monitor.Wait(_locker_refresh_list, 500);	// lets the running refresh take the lock to end
 
 						App.Singleton.Logging.Message("*** Already in RefreshWalletList!");
 					}
