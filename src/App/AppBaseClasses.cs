@@ -459,9 +459,7 @@ namespace Galvira.AppBase
 
 		private string _GetAppDataPath(Environment.SpecialFolder nSpecialFolder)
 		{
-			string sDataPath = null;
-
-			sDataPath = Environment.GetEnvironmentVariable("U3_APP_DATA_PATH");
+			string sDataPath = Environment.GetEnvironmentVariable("U3_APP_DATA_PATH");
 			if (sDataPath == null || sDataPath == "")
 			{
 				if (m_fAppRoaming)
@@ -480,9 +478,7 @@ namespace Galvira.AppBase
 
 		private string _GetMyDocumentsPath()
 		{
-			string sDocumentsPath = null;
-
-			sDocumentsPath = Environment.GetEnvironmentVariable("U3_DEVICE_DOCUMENT_PATH");
+			string sDocumentsPath = Environment.GetEnvironmentVariable("U3_DEVICE_DOCUMENT_PATH");
 			if (sDocumentsPath == null || sDocumentsPath == "")
 			{
 				if (m_fAppRoaming)

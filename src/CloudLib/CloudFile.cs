@@ -13,9 +13,9 @@ namespace Galvira.Util
 		public CloudFile()
 		{
 		}
-		public CloudFile(string sFileMame, int nFileSize, DateTime dtModified, string sRevisionID = "")
+		public CloudFile(string sFileName, int nFileSize, DateTime dtModified, string sRevisionID = "")
 		{
-			FileName = sFileMame;
+			FileName = sFileName;
 			FileSize = nFileSize;
 			Modified = dtModified;
 			RevisionID = sRevisionID;

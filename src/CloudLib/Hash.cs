@@ -78,7 +78,7 @@ namespace Galvira.Util
 			// 2. Append "0" until message length == 512*n + 448
 			// 3. Lowest 64 bits represent length of original message(mod 2^64). 
 			//    Length is appended to the messagess in little-endian order
-			long l = (long)m_nTotalBytes * 8;
+			long l = m_nTotalBytes * 8;
 			HashByte(0x80);
 			if (m_nBufGauge > 56)
 			{

@@ -74,7 +74,7 @@ namespace Galvira.Util
 
 							case "null":
 								type = JsonType.Null;
-								oValue = (string)null;
+								oValue = null;
 								break;
 
 							default:

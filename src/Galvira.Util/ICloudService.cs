@@ -28,7 +28,7 @@ namespace Galvira.Util
 		void DeleteCredentials();
 
 		void FindAllFiles();
-		void PushFile(string sLocalFilePath, string sCloudFileNam, DateTime tModified);
+		void PushFile(string sLocalFilePath, string sCloudFileName, DateTime tModified);
 		void PullFile(string sCloudFileName, string sLocalFilePath);
 		void DeleteFile(string sFileName);
 

@@ -175,8 +175,7 @@ namespace Galvira.Util
 				sQueryTmp = sQuery;
 			uri.Query = sQueryTmp;
 
-			string sUrl = uri.Uri.ToString();
-			return sUrl;
+			return uri.Uri.ToString();
 		}
 
 		// RequestToken (usually requires some form of 'verifier', PIN, authentication code, etc.)

@@ -200,17 +200,17 @@ namespace Quatetec.Helper
             return queryString;
         }
 
-        public static string DownloadString(string sUri, Dictionary<string, string> parameters, string sRequesType = METHOD_GET)
+        public static string DownloadString(string sUri, Dictionary<string, string> parameters, string sRequestType = METHOD_GET)
         {
             string sQueryString = "";
             foreach (string key in parameters.Keys)
             {
                 sQueryString += UrlQueryParam.PercentEncode(key) + "=" + UrlQueryParam.PercentEncode(parameters[key]) + "&";
             }
-            return DownloadString(sUri + "?" + sQueryString, sRequesType);
+            return DownloadString(sUri + "?" + sQueryString, sRequestType);
         }
 
-        public static string DownloadString(string sUri, string sRequesType = METHOD_GET)
+        public static string DownloadString(string sUri, string sRequestType = METHOD_GET)
         {
             Uri requestUri = new Uri(sUri);
 
@@ -220,7 +220,6 @@ namespace Quatetec.Helper
             requestHeaders[HttpRequestHeader.Connection] = "close";
             requestHeaders[HttpRequestHeader.AcceptEncoding] = "deflate";
             requestHeaders[HttpRequestHeader.CacheControl] = "max-age=0";
-            requestHeaders[HttpRequestHeader.Connection] = "close";
             requestHeaders[HttpRequestHeader.UserAgent] = App.Singleton.Manifest.AppBaseName + "/" + App.Singleton.AppBuild;
 
 
@@ -239,7 +238,7 @@ namespace Quatetec.Helper
                     sslStream.AuthenticateAsClient(requestUri.Host, null,
                                                     SslProtocols.None,false);
 
-                    sRequest = sRequesType + " " + requestUri.PathAndQuery + " HTTP/1.0\r\n" + requestHeaders;
+                    sRequest = sRequestType + " " + requestUri.PathAndQuery + " HTTP/1.0\r\n" + requestHeaders;
                     
                     byte[] requestInBuffer = System.Text.Encoding.ASCII.GetBytes(sRequest);
                     sslStream.Write(requestInBuffer, 0, requestInBuffer.Length);
