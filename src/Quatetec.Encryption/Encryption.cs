@@ -125,7 +125,7 @@ namespace Quatetec.Encryption
 				using (HMACSHA256 hmac = new HMACSHA256())
 				{
 					Pbkdf2 pdb = new Pbkdf2(hmac, PasswordBuffer, m_salt, m_rounds);
-					m_enc.Key = pdb.GetBytes(32);
+					m_enc.Key = pdb.GetBytes(KEY_SIZE_BYTES);
 				}
 			}
 			else
@@ -144,7 +144,7 @@ namespace Quatetec.Encryption
 				using (HMACSHA256 hmac = new HMACSHA256())
 				{
 					Pbkdf2 pdb = new Pbkdf2(hmac, password, m_salt, m_rounds);
-					m_enc.Key = pdb.GetBytes(32);
+					m_enc.Key = pdb.GetBytes(KEY_SIZE_BYTES);
 				}
             }
             else
@@ -222,7 +222,6 @@ namespace Quatetec.Encryption
         {
             m_header = new ENCRYPTED_CONTAINER_HEADER();
 
-            m_header.magic = new byte[4];
             m_header.magic = Encoding.UTF8.GetBytes("EC03");
 
             m_header.rounds = EncryptionLayer.ROUNDS;
@@ -233,7 +232,6 @@ namespace Quatetec.Encryption
             m_el = new EncryptionLayer();
             m_el.Init();
 
-            m_header.magic = new byte[4];
             m_header.magic = Encoding.UTF8.GetBytes("EC03");
 
             m_header.flags = 0;
@@ -564,12 +562,11 @@ namespace Quatetec.Encryption
         public int Open()
         {
             if (!File.Exists(m_path))
-                return 2;
+                return (int)ErrorCodes.RESULT_FILE_NOT_FOUND;
             
-            bool passes = CheckPassword();
-            if (!passes)
+            if (!CheckPassword())
             {
-                return 3;
+                return (int)ErrorCodes.RESULT_PASSWORD_WRONG;
             }
 
             using (FileStream fs = new FileStream(m_path, FileMode.Open))

@@ -19,7 +19,7 @@ namespace Quatetec.Encryption
                 Title = "Amazon",
             };
 
-            ((Keychain.GenericEntry)entry).SetData("username", "user@mail.example");
+            entry.SetData("username", "user@mail.example");
             entry.SetData("password", "123abc098");
             entry.SetData("url", "https://www.amazon.de/");
             entry.SetUserData("SomeKey", "SomeValue");
@@ -109,7 +109,7 @@ namespace Quatetec.Encryption
             keychain.SetPassword("ruckedigu!&§%$");
 
             var result = keychain.Open(false, false);
-            if (result == 3)
+            if (result == (int)ErrorCodes.RESULT_PASSWORD_WRONG)
             {
                 Console.WriteLine("Password wrong!");
             }
@@ -139,7 +139,7 @@ namespace Quatetec.Encryption
             keychain.SetPassword("123");
 
             var result = keychain.Open(true, false);
-            if (result == 3)
+            if (result == (int)ErrorCodes.RESULT_PASSWORD_WRONG)
             {
                 Console.WriteLine("Password wrong!");
             }
@@ -147,10 +147,10 @@ namespace Quatetec.Encryption
             Dictionary<string, Keychain.GenericEntry> entries = keychain.GetEntries();
             foreach (var entry in entries)
             {
-                (entry.Value).Open(false);
+                entry.Value.Open(false);
                 Console.WriteLine("\nEntry: " + entry.Value.Title + " - Type: " + entry.Value.Type);
 
-                Dictionary<string, string> keyvalues = (entry.Value).GetData();
+                Dictionary<string, string> keyvalues = entry.Value.GetData();
                 foreach (var keyvalue in keyvalues)
                 {
                     // Log the keys and values of the file.
@@ -256,7 +256,6 @@ namespace Quatetec.Encryption
             ec.SetPassword("ruckedigu");
 
             byte[] originalBytesData = Encoding.UTF8.GetBytes(originalData);
-            int origDatalen = originalBytesData.Length;
             ec.SetData(originalBytesData, originalBytesData.Length);
             ec.Close();
             ec.Reset();
@@ -299,7 +298,6 @@ namespace Quatetec.Encryption
             ec.SetPassword(bpwd, false);
             ec.Open();
             byte[] plainData = ec.GetData();
-            int plainDataLen = ec.GetRealDataSize();
 
             File.WriteAllBytes(path, plainData);
             return 0;
@@ -329,7 +327,6 @@ namespace Quatetec.Encryption
             ec.SetPassword(bpwd, false);
             ec.Open();
             byte[] plainData = ec.GetData();
-            int plainDataLen = ec.GetRealDataSize();
         }
 
         public static void Main(string[] args)
