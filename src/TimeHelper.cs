@@ -49,9 +49,9 @@ namespace Galvira
 
 		// Gets a string representation of the Timestamp, either 10-digits (filling in
 		// 0s for missing digits, for seconds) or 13-digits for milliseconds
-		public static string GetString(long nTimeStamp, bool bUserMilliseconds)
+		public static string GetString(long nTimeStamp, bool bUseMilliseconds)
 		{
-			if (!bUserMilliseconds)
+			if (!bUseMilliseconds)
 			{
 				return nTimeStamp.ToString("D10");
 			}
@@ -59,9 +59,9 @@ namespace Galvira
 		}
 
 		// Returns a DateTime truncated to the nearest second or millisecond
-		public static DateTime NormalizeDateTime(DateTime dt, bool bUserMilliseconds)
+		public static DateTime NormalizeDateTime(DateTime dt, bool bUseMilliseconds)
 		{
-			return GetDateTime(GetTimestamp(dt, bUserMilliseconds), bUserMilliseconds);
+			return GetDateTime(GetTimestamp(dt, bUseMilliseconds), bUseMilliseconds);
 		}
 
 		// Parses the part after "_" in the filename; returns the number as a nullable long

@@ -77,17 +77,17 @@ namespace Galvira
         /// <param name="vCloudFiles"></param>
         public void DeactivateContainerOnLackOfCloudContainerfiles(Dictionary<string, Util.CloudFile> vCloudFiles)
         {
-            bool fontainerFileFound = false;
+            bool fContainerFileFound = false;
             foreach (var pair in vCloudFiles)
             {
                 if (Path.GetExtension(pair.Key) == "." + KeychainContainerFile.FILE_EXTENSION)
                 {
-                    fontainerFileFound = true; 
+                    fContainerFileFound = true; 
                     break;
                 }
             }
 
-            if (!fontainerFileFound)
+            if (!fContainerFileFound)
                 m_iCreationThreshold = -1;
             
         }
@@ -260,7 +260,7 @@ namespace Galvira
 
             // aModifiedTimes nicht ist synchron wenn der Benutzer das Repository wechesl,
             // deshalb wird es von uns direkt aktualisiert (tested).
-            int iContainerExsistsCount = 0;
+            int iModifiedCount = 0;
             List<string> vLocalFileList = m_aInfo.GetLocalFiles(withHidden: true);
             if (m_vEntries == null)
             {
@@ -271,13 +271,13 @@ namespace Galvira
             {
                 if (IsNewerThanContainerEntryVersion(sFile))
                 {
-                    iContainerExsistsCount++;
+                    iModifiedCount++;
                 }
             }
 
 
-            App.Singleton.Logging.Log("Container: IsThresholdExceeded modified: " + iContainerExsistsCount.ToString());
-            return iContainerExsistsCount >= m_iCreationThreshold;
+            App.Singleton.Logging.Log("Container: IsThresholdExceeded modified: " + iModifiedCount.ToString());
+            return iModifiedCount >= m_iCreationThreshold;
         }
 
 
@@ -306,13 +306,13 @@ namespace Galvira
 
             m_vEntries = new Dictionary<string, KeychainContainerFileEntry>();
             int iExtracted = 0;
-            int vInitFileEntriesCount = -1;
+            int iInitFileEntriesCount = -1;
             BinaryReader reader = null;
             try
             {
                 reader = new BinaryReader(new FileStream(this.FilePath, FileMode.Open));
-                int l_offset = BitConverter.ToInt32(reader.ReadBytes(4), 0);
-                byte[] byteArray = reader.ReadBytes(l_offset);
+                int nJsonLength = BitConverter.ToInt32(reader.ReadBytes(4), 0);
+                byte[] byteArray = reader.ReadBytes(nJsonLength);
                 JsonValue[] vInitFileEntries = JsonValue.Parse(Encoding.UTF8.GetString(byteArray)).ValueAsArray;
                 if (vInitFileEntries == null)
                 {
@@ -322,8 +322,8 @@ namespace Galvira
                     return false;
                 }
 
-                vInitFileEntriesCount = vInitFileEntries.Length;
-                int num2 = 4 + l_offset;
+                iInitFileEntriesCount = vInitFileEntries.Length;
+                int nReadPosition = 4 + nJsonLength;
 
 
                 for (int index = 0; index < vInitFileEntries.Length; ++index)
@@ -331,13 +331,12 @@ namespace Galvira
                     IDictionary<string, JsonValue> oDict = vInitFileEntries[index].ValueAsObject;
                     string sFilename = oDict["filename"].ValueAsString;
                     int size = (int)oDict["size"].ValueAsNumber;
-                    string sModified = oDict["modified"].ValueAsString;
-                    DateTime modifiedDate = (DateTime)oDict["modified"].ValueAsDateTime;
+                    DateTime modifiedDate = oDict["modified"].ValueAsDateTime;
 
                     if (!IsPlainEntryFileName(sFilename))
                     {
                         App.Singleton.Logging.Log("Container: Skipping entry " + index.ToString() + " with invalid file name");
-                        num2 += size;
+                        nReadPosition += size;
                         continue;
                     }
 
@@ -348,18 +347,18 @@ namespace Galvira
                     m_vEntries[sFilename] = new KeychainContainerFileEntry(sFilename, size, modifiedDate);
 
                     // It must be newer then local modified time
-                    bool fGuidWasDeletedAndHasContainerEntryEverBeenLockedToo = m_vDeletedEntries != null && m_vDeletedEntries.Contains(sGuid);
+                    bool fGuidWasDeleted = m_vDeletedEntries != null && m_vDeletedEntries.Contains(sGuid);
 
                     DateTime localModifiedAt = m_aModifiedTimes[sEntryFilePath];
                     bool fContainerIsNewer =  (localModifiedAt < modifiedDate);
 
-                    if (!fGuidWasDeletedAndHasContainerEntryEverBeenLockedToo && (!File.Exists(sEntryFilePath) || fContainerIsNewer))
+                    if (!fGuidWasDeleted && (!File.Exists(sEntryFilePath) || fContainerIsNewer))
                     {
                         for (int errorCount = 0; errorCount < 3; errorCount++)
                         {
                             try
                             {
-                                reader.BaseStream.Seek(num2, SeekOrigin.Begin);
+                                reader.BaseStream.Seek(nReadPosition, SeekOrigin.Begin);
                                 byte[] aryBytesEntry = reader.ReadBytes(size);
                                 File.WriteAllBytes(sEntryFilePath, aryBytesEntry);
                                 m_aModifiedTimes[sEntryFilePath] = modifiedDate;
@@ -372,7 +371,7 @@ namespace Galvira
                             }
                         }
                     }
-                    num2 += size;
+                    nReadPosition += size;
                 }
                 reader.Close();
 
@@ -391,7 +390,7 @@ namespace Galvira
             }
             DeleteOldFiles(FilePath);
 
-			Galvira.AppBase.App.Singleton.Logging.Log("Container: Extracted  extracted: " + iExtracted.ToString() + " / " + vInitFileEntriesCount.ToString());
+			Galvira.AppBase.App.Singleton.Logging.Log("Container: Extracted  extracted: " + iExtracted.ToString() + " / " + iInitFileEntriesCount.ToString());
             return true;
         }
 
@@ -409,26 +408,24 @@ namespace Galvira
 
             string m_sFilename;
             int m_size;
-            DateTime m_dtModied;
-            public DateTime Modified { get { return m_dtModied; } }
-            public KeychainContainerFileEntry(string sFilename, int size, DateTime dtModied)
+            DateTime m_dtModified;
+            public DateTime Modified { get { return m_dtModified; } }
+            public KeychainContainerFileEntry(string sFilename, int size, DateTime dtModified)
             {
                 m_sFilename = sFilename;
                 m_size = size;
-                m_dtModied = dtModied;
+                m_dtModified = dtModified;
             }
 
             public override string ToString()
             {
-                return m_sFilename + " [" + m_size.ToString() + "] " + m_dtModied.ToString();
+                return m_sFilename + " [" + m_size.ToString() + "] " + m_dtModified.ToString();
             }
         }
 
         public bool CreateFile()
         {
             App.Singleton.Logging.Log("Create Init-File for: " + m_aInfo.FilePath);
-
-            KeychainInfo info = m_aInfo;
 
             App.Singleton.Logging.Log("Container: CreateFile");
 
@@ -451,7 +448,6 @@ namespace Galvira
                 long size = (new System.IO.FileInfo(s)).Length;
 
                 DateTime dtModified = m_aModifiedTimes[s];
-                dtModified.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
 
                 JsonValue entry = new JsonValue(JsonType.Object);
                 entry["filename"] = new JsonValue(JsonType.String, sFilename);
@@ -496,14 +492,14 @@ namespace Galvira
                 writer = new BinaryWriter(new FileStream(sNewFilePath, FileMode.Create));
                 
                 byte[] jsonArray = Encoding.UTF8.GetBytes(s_json);
-                int nValue = jsonArray.Length;
+                int nJsonLength = jsonArray.Length;
 
-                byte[] lastFour = new byte[4];
-                ConvertToBytes(lastFour, 0, nValue);
-                writer.Write(lastFour);
+                byte[] vbJsonLength = new byte[4];
+                ConvertToBytes(vbJsonLength, 0, nJsonLength);
+                writer.Write(vbJsonLength);
                 writer.Write(jsonArray);
 
-                int nWritePosition = 4 + nValue;
+                int nWritePosition = 4 + nJsonLength;
 
                 foreach (string s in list)
                 {

@@ -19,13 +19,13 @@ namespace SPMExporter
 
 		protected WalletManager m_aWalletManager;
 
-		WalletInfo m_wi;
-		int m_sid;
+		WalletInfo m_aWalletInfo;
+		int m_nServiceId;
 
 		protected Result m_iResult = Result.Ok;
 		protected String m_sErrorMessage;
 
-		protected KeychainManagerDLLImpl m_exp;
+		protected KeychainManagerDLLImpl m_aExporter;
 
 		private volatile bool _shouldStop = false;
 		private bool m_bIsPushFileCompleted =false;
@@ -167,22 +167,22 @@ namespace SPMExporter
 		}
 
 
-		internal void SetWalletInfo(WalletInfo wi)
+		internal void SetWalletInfo(WalletInfo aWalletInfo)
 		{
-			m_wi = wi;
+			m_aWalletInfo = aWalletInfo;
 		}
 
-		internal void PrepareSetService(int id, KeychainManagerDLLImpl exp)
+		internal void PrepareSetService(int nServiceId, KeychainManagerDLLImpl aExporter)
 		{
-			m_sid = id;
-			m_exp = exp;
+			m_nServiceId = nServiceId;
+			m_aExporter = aExporter;
 		}
 
 
 		public void PushWallet()
 		{
 			m_bIsPushFileCompleted = false;
-			if (!m_aWalletManager.CloudStartPushFile(m_wi))
+			if (!m_aWalletManager.CloudStartPushFile(m_aWalletInfo))
 			{
 				m_bIsPushFileCompleted = true;
 				return;
@@ -207,7 +207,7 @@ namespace SPMExporter
 		{
 			m_bIsDeleteFileCompleted = false;
 			uint iRetry = 0;
-			m_aWalletManager.Cloud.DeleteFile(m_wi.FileName);
+			m_aWalletManager.Cloud.DeleteFile(m_aWalletInfo.FileName);
 			
 			if (iRetry == 0)
 			{
@@ -234,7 +234,7 @@ namespace SPMExporter
 		public void PullWallet()
 		{
 			m_bIsPullFileCompleted = false;
-			if (!m_aWalletManager.CloudStartPullFile(m_wi))
+			if (!m_aWalletManager.CloudStartPullFile(m_aWalletInfo))
 			{
 				m_bIsPullFileCompleted = true;
 				return;
@@ -404,7 +404,7 @@ namespace SPMExporter
 
 		void WalletManager_WalletListChanged(object sender, System.EventArgs e)
 		{
-			App.Singleton.Logging.Message(String.Format("DLL: UpdateListWorker: WalletManager_WalletListChanged completed"));
+			App.Singleton.Logging.Message("DLL: UpdateListWorker: WalletManager_WalletListChanged completed");
 			lock (Worker._locker_worker)
 			{
 				m_bIsCompleted = true;
@@ -486,7 +486,7 @@ namespace SPMExporter
 					ErrorResult(ea.Error.Message);
 			}
 			else
-			    App.Singleton.Logging.Message(String.Format("WalletManager_CloudKeychainMerged completed"));
+			    App.Singleton.Logging.Message("WalletManager_CloudKeychainMerged completed");
 			lock (Worker._locker_worker)
 			{
 				m_bIsCompleted = true;
@@ -565,7 +565,7 @@ namespace SPMExporter
 
 		void WalletManager_CloudKeychainEntriesMerged(object sender, System.EventArgs e)
 		{
-			App.Singleton.Logging.Message(String.Format("WalletManager_CloudKeychainEntriesMerged completed"));
+			App.Singleton.Logging.Message("WalletManager_CloudKeychainEntriesMerged completed");
 			lock (Worker._locker_worker)
 			{
 				m_bIsCompleted = true;
@@ -646,7 +646,7 @@ namespace SPMExporter
 
 		void WalletManager_CloudKeychainEntriesMerged(object sender, System.EventArgs e)
 		{
-			App.Singleton.Logging.Message(String.Format("WalletManager_CloudKeychainEntriesMerged completed"));
+			App.Singleton.Logging.Message("WalletManager_CloudKeychainEntriesMerged completed");
 			lock (Worker._locker_worker)
 			{
 				m_bIsCompleted = true;
@@ -704,7 +704,7 @@ namespace SPMExporter
 
 		void WalletManager_CloudKeychainEntriesMerged(object sender, System.EventArgs e)
 		{
-			App.Singleton.Logging.Message(String.Format("Delete: WalletManager_CloudKeychainEntriesMerged completed"));
+			App.Singleton.Logging.Message("Delete: WalletManager_CloudKeychainEntriesMerged completed");
 			lock (Worker._locker_worker)
 			{
 				m_bIsCompleted = true;
