@@ -76,8 +76,7 @@ namespace Galvira
 		public static string GetKey(string sFilePath)
 		{
 			// Returns the unique key to use for sFilePath
-			string sKey = Path.GetFileName(sFilePath).Replace("\\", "/");
-			return sKey;
+			return Path.GetFileName(sFilePath).Replace("\\", "/");
 		}
 
 		// Gets/sets the modified time of the specified file
@@ -107,8 +106,7 @@ namespace Galvira
 
 				if (m_vModifiedTimes.ContainsKey(sKey))
 				{
-					DateTime modified = m_vModifiedTimes[sKey].Modified;
-					return modified;
+					return m_vModifiedTimes[sKey].Modified;
 				}
 				return DateTime.MinValue;
 			}
@@ -193,7 +191,6 @@ namespace Galvira
 			List<FileModifiedTimeInfo> vInfoArray = new List<FileModifiedTimeInfo>();
 			foreach (KeyValuePair<string, FileModifiedTimeInfo> keypair in m_vModifiedTimes)
 			{
-				string sKey = keypair.Key;
 				FileModifiedTimeInfo info = keypair.Value;
 				// Make sure the file still exists
 				if (File.Exists(info.FilePath))

@@ -276,9 +276,6 @@ namespace Galvira
 				1 +                                 // Dot
 				"spe".Length;                       // File Extension Length
 
-			if (!sFileName.EndsWith(".spe"))
-				return "";
-
 			if (sFileName.Length != nExpectedLen)
 				return "";
 
@@ -515,7 +512,7 @@ namespace Galvira
 
 					DateTime dtLocal = m_aModifiedTimes[sLocalPath];
 
-					if (!(Math.Abs((aCloudFile.Modified - dtLocal).TotalSeconds) <= 17.0) ||
+					if (!(Math.Abs((aCloudFile.Modified - dtLocal).TotalSeconds) <= WalletInfo.GLITCHSECONDS) ||
 							(dtLocal > aCloudFile.Modified && m_aModifiedTimes.WasLocalQuickSave(sLocalPath))
 					)
 					{
@@ -625,7 +622,7 @@ namespace Galvira
 
 				DateTime dtLocal = m_aModifiedTimes[sLocalPath];
 
-				if (!(Math.Abs((aCloudFile.Modified - dtLocal).TotalSeconds) <= 17.0) ||
+				if (!(Math.Abs((aCloudFile.Modified - dtLocal).TotalSeconds) <= WalletInfo.GLITCHSECONDS) ||
 						(dtLocal > aCloudFile.Modified && m_aModifiedTimes.WasLocalQuickSave(sLocalPath))
 				)
 				{
@@ -704,7 +701,6 @@ namespace Galvira
 			if (m_vFilesToPull.Count > 0)
 			{
 				string sPullPath = m_vFilesToPull[0];
-				string sPullFilename = Path.GetFileName(sPullPath);
 
 				m_aCloud.PullFile(Path.GetFileName(sPullPath), sPullPath);
 			}
@@ -737,8 +733,7 @@ namespace Galvira
 				var productBaseId = App.Singleton.Manifest.GetProdBaseId();
 				string sAppName = productBaseId == "SPM" ? "PasswordManager" : "PrivacySuite";
 
-				string profilesRegPath = $"Software\\Quatetec\\{sAppName}\\{nGeneration}\\Profiles\\";
-				return profilesRegPath;
+				return $"Software\\Quatetec\\{sAppName}\\{nGeneration}\\Profiles\\";
 			}
 		}
 
@@ -1406,7 +1401,7 @@ namespace Galvira
 						}
 						else
 						{
-							Analytics.TrackEvent("Cloud_PushFileCompleted", new Dictionary<string, string> { { ("current file"), e.CloudFile.FileName} });
+							Analytics.TrackEvent("Cloud_PushFileCompleted", new Dictionary<string, string> { { "current file", e.CloudFile.FileName} });
 							App.Singleton.Logging.Message("Cloud_PushFileCompleted " + e.CloudFile.FileName + " but list is empty");
 						}
 
@@ -1443,7 +1438,7 @@ namespace Galvira
 						}
 						else
 						{
-							Analytics.TrackEvent("Cloud_PushFileCompleted_OnErrorOrCancel", new Dictionary<string, string> { { ("current file"), (e.CloudFile == null ? "null" : e.CloudFile.FileName) } });
+							Analytics.TrackEvent("Cloud_PushFileCompleted_OnErrorOrCancel", new Dictionary<string, string> { { "current file", (e.CloudFile == null ? "null" : e.CloudFile.FileName) } });
 							App.Singleton.Logging.Message("Cloud_PushFileCompleted_OnErrorOrCancel " + (e.CloudFile == null ? "null" : e.CloudFile.FileName) + " but list is empty");
 						}
 

@@ -91,9 +91,7 @@ namespace Galvira.Util {
         private void _FindAllFiles_FindAllFiles() {
 
             SetupWebClientAuthHeaders();
-            string sFirstUri = m_aUrls["res.folder"] + m_sAppFolderId + ":/children";
-	
-            sFirstUri = m_sRootUrl + "/drive/special/approot/children";
+            string sFirstUri = m_sRootUrl + "/drive/special/approot/children";
             m_vFindAllFiles.Clear();
             _DownloadString(new Uri(sFirstUri), "FIND_ALL_FILES");
         }
@@ -243,8 +241,7 @@ namespace Galvira.Util {
 
 			try {
                 if (sAction == "DELETE_FILE") {
-				    CloudDeleteFileAsyncCompletedEventArgs aArgs = null;
-				    aArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
+				    CloudDeleteFileAsyncCompletedEventArgs aArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
 				    State = CloudState.Authorized;
 				    OnDeleteFileCompleted(aArgs);
 				    return;
