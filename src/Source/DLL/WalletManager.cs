@@ -77,13 +77,11 @@ namespace Galvira
 			}
 
 			m_aModifiedTimes = null;
-        }
+		}
 
-        public WalletInfo FindWallet(string sFileName)
-
+		public WalletInfo FindWallet(string sFileName)
 		{
 			foreach (WalletInfo aWalletInfo in m_vWalletList)
-
 			{
 				if (string.Compare(sFileName, aWalletInfo.FileName, StringComparison.InvariantCultureIgnoreCase) == 0)
 					return aWalletInfo;
@@ -93,10 +91,8 @@ namespace Galvira
 		}
 
 		public WalletInfo FindWalletByName(string sName, bool fOnlyKeychains = false)
-
 		{
 			foreach (WalletInfo aWalletInfo in m_vWalletList)
-
 			{
 				if (!fOnlyKeychains || aWalletInfo is KeychainInfo)
 				{
@@ -784,9 +780,8 @@ namespace Galvira
 
 		#endregion List Profiles
 
-        private void ProcessAddToCombinedList(string sFileName, List<string> listCombinedFilenames)
-
-        {
+		private void ProcessAddToCombinedList(string sFileName, List<string> listCombinedFilenames)
+		{
 			string sFileNameOnly = Path.GetFileNameWithoutExtension(sFileName);
 
 			string sSpmFilename = sFileNameOnly + ".spm";
@@ -827,7 +822,6 @@ namespace Galvira
 			}
 		}
 		public void RefreshWalletList(bool fAfterFindAllFiles = false)
-
 		{
 			bool fLoop;
 
@@ -892,15 +886,15 @@ namespace Galvira
 				// step 2: add all cloud files to the combined list
 				if (m_vCloudFiles != null)
 				{
-				foreach (var aCloudFile in m_vCloudFiles.Values)
-				{
-					string sFileName = aCloudFile.FileName;
+					foreach (var aCloudFile in m_vCloudFiles.Values)
+					{
+						string sFileName = aCloudFile.FileName;
 						if (Path.GetExtension(sFileName) != ".esf")
 						{
 							ProcessAddToCombinedList(sFileName, vCombinedFilenames);
+						}
 					}
 				}
-			}
 
 				// step 3: iterate through the combined list and add wallet/keychain info objects to the walletlist
 
@@ -970,8 +964,8 @@ namespace Galvira
 						}
 						else
 						{
-						aWalletInfo = new KeychainInfo(this, sFilePath);
-					}
+							aWalletInfo = new KeychainInfo(this, sFilePath);
+						}
 					}
 					else
 					{
@@ -1029,7 +1023,6 @@ namespace Galvira
 		#region Cloud
 
 		public void ConnectCloud(ICloudService aCloud)
-
 		{
 			if (aCloud == null && m_aCloud != null)
 			{
@@ -1040,9 +1033,9 @@ namespace Galvira
 				// and cleanup the wallet files in our documents directory
 				string[] aFileEntries = Directory.GetFiles(App.Singleton.MyDocumentsPath);
 				foreach (string sFilename in aFileEntries)
-			{
-					if (sFilename.EndsWith(".wlt"))
 				{
+					if (sFilename.EndsWith(".wlt"))
+					{
 						File.Delete(sFilename);
 					}
 				}
@@ -1095,13 +1088,11 @@ namespace Galvira
 		}
 
 		public ICloudService Cloud
-
 		{
 			get { return m_aCloud; }
 		}
 
 		public bool CloudAvailable
-
 		{
 			get { return m_aCloud != null && m_aCloud.State != CloudState.Unavailable && m_aCloud.State != CloudState.Disposed; }
 		}
@@ -1112,13 +1103,11 @@ namespace Galvira
 		}
 
 		public bool CloudHaveFileInfos
-
 		{
 			get { return m_vCloudFiles != null; }
 		}
 
 		public bool CloudStartFindAllFiles()
-
 		{
 			if (CloudAuthorized == false || IsOnline(fShowErrorMessage: false) == false)
 			{
@@ -1137,7 +1126,6 @@ namespace Galvira
 		}
 
 		public bool CloudStartPullFile(WalletInfo aWalletInfo)
-
 		{
 			if (CloudAuthorized == false || IsOnline(fShowErrorMessage: false) == false)
 			{
@@ -1158,7 +1146,6 @@ namespace Galvira
 		}
 
 		public bool CloudStartPushFile(WalletInfo aWalletInfo)
-
 		{
 			if (CloudAuthorized == false || IsOnline(fShowErrorMessage: false) == false)
 			{
@@ -1196,7 +1183,6 @@ namespace Galvira
 		}
 
 		private void Cloud_StateChanged(object sender, EventArgs e)
-
 		{
 			m_fnInvoker(delegate ()
 			{
@@ -1211,7 +1197,6 @@ namespace Galvira
 		}
 
 		private void Cloud_FindAllFilesCompleted(object sender, CloudFindAllFilesAsyncCompletedEventArgs e)
-
 		{
 			m_fnInvoker(delegate ()
 			{
@@ -1250,7 +1235,7 @@ namespace Galvira
 				if (!e.Cancelled && e.Error == null)
 				{
 					if (aWalletInfo != null)
-				{
+					{
 						// update our wallet info size and time for the pulled file
 						if (m_vCloudFiles.ContainsKey(aWalletInfo.FileName))
 						{
@@ -1351,7 +1336,6 @@ namespace Galvira
 		}
 
 		private void Cloud_PushFileCompleted(object sender, CloudPushFileAsyncCompletedEventArgs e)
-
 		{
 			m_fnInvoker(delegate ()
 			{
@@ -1365,8 +1349,8 @@ namespace Galvira
 				{
 					if (aWalletInfo != null)
 					{
-					if (e.CloudFile != null)
-					{
+						if (e.CloudFile != null)
+						{
 							aWalletInfo.CloudFile = e.CloudFile;
 							aWalletInfo.ModifiedTime = e.CloudFile.Modified;
 							m_aModifiedTimes.Save(false);
@@ -1455,7 +1439,6 @@ namespace Galvira
 		}
 
 		private void Cloud_DeleteFileCompleted(object sender, AsyncCompletedEventArgs e)
-
 		{
 			m_fnInvoker(delegate ()
 			{
@@ -1513,7 +1496,6 @@ namespace Galvira
 		#region AsyncCompleted Event
 
 		protected virtual void OnAsyncCompleted(AsyncCompletedEventArgs e)
-
 		{
 			if (AsyncCompleted != null)
 				AsyncCompleted(this, e);
@@ -1526,7 +1508,6 @@ namespace Galvira
 		#region WalletListChanged Event
 
 		protected virtual void OnWalletListChanged(WalletListChangedEventArgs e)
-
 		{
 			if (WalletListChanged != null)
 				WalletListChanged(this, e);
@@ -1539,7 +1520,6 @@ namespace Galvira
 		#region KeychainEntriesMerged Event
 
 		protected virtual void OnKeychainEntriesMerged(EventArgs e)
-
 		{
 			if (KeychainEntriesMerged != null)
 				KeychainEntriesMerged(this, e);
@@ -1552,7 +1532,6 @@ namespace Galvira
 		#region CloudAuthorizedChanged Event
 
 		protected virtual void OnCloudAuthorizedChanged(EventArgs e)
-
 		{
 			if (CloudAuthorizedChanged != null)
 				CloudAuthorizedChanged(this, e);
@@ -1568,7 +1547,6 @@ namespace Galvira
 		}
 
 		private void _Insert(WalletInfo aWalletInfo)
-
 		{
 			int nIndex = m_vWalletList.BinarySearch(aWalletInfo);
 			if (nIndex < 0)
@@ -1578,7 +1556,6 @@ namespace Galvira
 		}
 
 		private CloudFile _FindCloudFile(WalletInfo aWallet)
-
 		{
 			if (m_vCloudFiles != null)
 			{
@@ -1595,25 +1572,21 @@ namespace Galvira
 		#region IList<WalletInfo>
 
 		public int IndexOf(WalletInfo aItem)
-
 		{
 			return m_vWalletList.IndexOf(aItem);
 		}
 
 		public void Insert(int nIndex, WalletInfo aItem)
-
 		{
 			throw new NotSupportedException();
 		}
 
 		public void RemoveAt(int nIndex)
-
 		{
 			throw new NotSupportedException();
 		}
 
 		public WalletInfo this[int nIndex]
-
 		{
 			get { return m_vWalletList[nIndex]; }
 
@@ -1626,37 +1599,31 @@ namespace Galvira
 		}
 
 		public void Add(WalletInfo aItem)
-
 		{
 			throw new NotSupportedException();
 		}
 
 		public void Clear()
-
 		{
 			throw new NotSupportedException();
 		}
 
 		public bool Contains(WalletInfo aItem)
-
 		{
 			return m_vWalletList.Contains(aItem);
 		}
 
 		public void CopyTo(WalletInfo[] vArray, int nArrayIndex)
-
 		{
 			m_vWalletList.CopyTo(vArray, nArrayIndex);
 		}
 
 		public int Count
-
 		{
 			get { return m_vWalletList.Count; }
 		}
 
 		public bool IsReadOnly
-
 		{
 			get { return true; }
 		}
@@ -1688,13 +1655,11 @@ namespace Galvira
 		}
 
 		public bool Remove(WalletInfo aItem)
-
 		{
 			throw new NotSupportedException();
 		}
 
 		IEnumerator<WalletInfo> IEnumerable<WalletInfo>.GetEnumerator()
-
 		{
 			return m_vWalletList.GetEnumerator();
 		}
