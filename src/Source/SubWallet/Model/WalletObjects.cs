@@ -1,3 +1,0 @@
-namespace Galvira.SubWallet.Model
-{
-}
