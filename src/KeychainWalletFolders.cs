@@ -34,12 +34,12 @@ namespace Quatetec
 			StreamWriter aWriter = new StreamWriter(aStream, Encoding.UTF8);
 			CsvWriter aCsvWriter = new CsvWriter(new CsvFile() { Asv = true }, aWriter);
 
-			aCsvWriter.WriteRecord(_FolderRecord(0, -1, aKeychain.Name, null, WalletObjectType.ROOT, null));
+			aCsvWriter.WriteRecord(_FolderRecord(WalletModel.ROOTFOLDEROID, WalletModel.INVALIDOID, aKeychain.Name, null, WalletObjectType.ROOT, null));
 			foreach (GenericEntry.EntryType nType in Enum.GetValues(typeof(GenericEntry.EntryType)))
 			{
 				WalletSchema aSchema = m_aModel.Schemas.GetSchemas().FirstOrDefault(a => a.IsKeychainSchema && a.RawName == nType.ToString());
 				if (aSchema != null && aKeychain.Entries.Values.Any(aEntry => aEntry.Type == nType))
-					aCsvWriter.WriteRecord(_FolderRecord(FIRSTTYPEOID + (int)nType, 0, aSchema.PresetName, aSchema.TableIconName, WalletObjectType.Table, aSchema.SchemaGUID));
+					aCsvWriter.WriteRecord(_FolderRecord(FIRSTTYPEOID + (int)nType, WalletModel.ROOTFOLDEROID, aSchema.PresetName, aSchema.TableIconName, WalletObjectType.Table, aSchema.SchemaGUID));
 			}
 			aCsvWriter.Flush();
 
@@ -49,14 +49,14 @@ namespace Quatetec
 
 		private static CsvRecord _FolderRecord(int nOID, int nParentOID, string sName, string sIconName, WalletObjectType nType, string sSchemaGUID)
 		{
-			CsvRecord aRecord = new CsvRecord(7);
-			aRecord[0] = nOID.ToString();
-			aRecord[1] = nParentOID.ToString();
-			aRecord[2] = sName;
-			aRecord[3] = sIconName;
-			aRecord[4] = ((int)nType).ToString();
-			aRecord[5] = sSchemaGUID;
-			aRecord[6] = "";
+			CsvRecord aRecord = new CsvRecord(WalletFolder.WALLETFOLDER_COUNT_VALUES);
+			aRecord[WalletFolder.WALLETFOLDER_INDEX_FOLDEROID] = nOID.ToString();
+			aRecord[WalletFolder.WALLETFOLDER_INDEX_PARENTFOLDEROID] = nParentOID.ToString();
+			aRecord[WalletFolder.WALLETFOLDER_INDEX_NAME] = sName;
+			aRecord[WalletFolder.WALLETFOLDER_INDEX_ICONNAME] = sIconName;
+			aRecord[WalletFolder.WALLETFOLDER_INDEX_OBJECTTYPE] = ((int)nType).ToString();
+			aRecord[WalletFolder.WALLETFOLDER_INDEX_SCHEMAGUID] = sSchemaGUID;
+			aRecord[WalletFolder.WALLETFOLDER_INDEX_TABLEGUID] = "";
 			return aRecord;
 		}
 	}

@@ -149,7 +149,7 @@ namespace Galvira.SubWallet.Model
 				{
 					aFolderInfo = aSchema.GetFolderInfo();
 					aFolderInfo.Name = aSchema.PresetName;
-					aFolderInfo.ParentOID = 0;
+					aFolderInfo.ParentOID = WalletModel.ROOTFOLDEROID;
 					
 					m_aFolders.Create( aFolderInfo );
 				}
@@ -160,7 +160,7 @@ namespace Galvira.SubWallet.Model
 			aFolderInfo = new WalletFolderInfo();
 			aFolderInfo.Name       = Galvira.Util.Txt.Get( "Wallet_TextNotes" );
 			aFolderInfo.ObjectType = WalletObjectType.TextNotes;
-			aFolderInfo.ParentOID  = 0;
+			aFolderInfo.ParentOID  = WalletModel.ROOTFOLDEROID;
 			
 			m_aFolders.Create( aFolderInfo );
 
@@ -174,14 +174,14 @@ namespace Galvira.SubWallet.Model
 		/// </summary>
 		public WalletFolder  GetFolder( int nOID )
 		{
-			if (nOID == -1)  { return null; }
+			if (nOID == WalletModel.INVALIDOID)  { return null; }
 			
 			switch (nOID)
 			{
-				case 0  :  return m_aRootFolder;				
-				case 1  :  return m_aHistoryFolder;				
-				case 3  :  return m_aCategoriesFolder;				
-				case 2  :  return m_aSearchFolder;
+				case WalletModel.ROOTFOLDEROID       :  return m_aRootFolder;				
+				case WalletModel.HISTORYFOLDEROID    :  return m_aHistoryFolder;				
+				case WalletModel.CATEGORIESFOLDEROID :  return m_aCategoriesFolder;				
+				case WalletModel.SEARCHFOLDEROID     :  return m_aSearchFolder;
 				
 				default :  return  m_aFolders.GetFolder( nOID );
 			}
@@ -192,7 +192,7 @@ namespace Galvira.SubWallet.Model
 		/// </summary>
 		public WalletObject  GetObject( int nOID )
 		{
-			if (nOID == -1)  { return null; }
+			if (nOID == WalletModel.INVALIDOID)  { return null; }
 			
 			WalletObject  aObject;
 			
@@ -719,8 +719,8 @@ namespace Galvira.SubWallet.Model
 			
 			// Reserved settings. Don't change...
 			
-			aFolderInfo.OID      =  0;
-			aFolderInfo.ParentOID = -1;
+			aFolderInfo.OID      =  WalletModel.ROOTFOLDEROID;
+			aFolderInfo.ParentOID = WalletModel.INVALIDOID;
 
 			
 			return  m_aFolders.Create( aFolderInfo );
@@ -739,8 +739,8 @@ namespace Galvira.SubWallet.Model
 			
 			// Reserved settings... Don't change...
 			
-			aFolderInfo.OID      =  2;
-			aFolderInfo.ParentOID = -1;
+			aFolderInfo.OID      =  WalletModel.SEARCHFOLDEROID;
+			aFolderInfo.ParentOID = WalletModel.INVALIDOID;
 			
 			WalletLinkFolder  aFolder = new WalletLinkFolder( this, aFolderInfo );
 
@@ -762,8 +762,8 @@ namespace Galvira.SubWallet.Model
 			
 				// Reserved settings... Don't change...
 			
-				aFolderInfo.OID      =  1;
-				aFolderInfo.ParentOID = -1;
+				aFolderInfo.OID      =  WalletModel.HISTORYFOLDEROID;
+				aFolderInfo.ParentOID = WalletModel.INVALIDOID;
 			
 				m_aHistoryFolder = new WalletLinkFolder( this, aFolderInfo );
 
@@ -801,8 +801,8 @@ namespace Galvira.SubWallet.Model
 			
 				// Reserved settings... Don't change...
 			
-				aFolderInfo.OID      =  3;
-				aFolderInfo.ParentOID = -1;
+				aFolderInfo.OID      =  WalletModel.CATEGORIESFOLDEROID;
+				aFolderInfo.ParentOID = WalletModel.INVALIDOID;
 			
 				m_aCategoriesFolder = new WalletLinkFolder( this, aFolderInfo );
 			}
@@ -836,7 +836,7 @@ namespace Galvira.SubWallet.Model
 				aExternalFile.Close();
 			}
 			
-			m_aRootFolder = m_aFolders.GetFolder( 0 );
+			m_aRootFolder = m_aFolders.GetFolder( WalletModel.ROOTFOLDEROID );
 			
 			
 			// Always ensure essential folders and objects exist...
@@ -848,7 +848,7 @@ namespace Galvira.SubWallet.Model
 			
 			// Get rid of history folders in the wallet files...
 			
-			WalletFolder  aLegacyHistoryFolder = m_aFolders.GetFolder( 1 );
+			WalletFolder  aLegacyHistoryFolder = m_aFolders.GetFolder( WalletModel.HISTORYFOLDEROID );
 			
 			if (aLegacyHistoryFolder != null)
 			{
@@ -885,7 +885,7 @@ namespace Galvira.SubWallet.Model
 				  {
             // Load it w/ integrity check...
   
-            m_aHistoryFolder.LoadTable( aStream, /*fIntegrityCheck*/true );
+            m_aHistoryFolder.LoadTable( aStream, /*bEnsureNewOID*/true );
 				  }
 				}
 			}

@@ -10,7 +10,7 @@ using Galvira.Util;
 using Galvira.Crypto;
 using Galvira.Csv;
 
-using KeychainCategory = Quatetec.Encryption.Keychain.GenericEntry;
+using KeychainEntry = Quatetec.Encryption.Keychain.GenericEntry;
 
 
 namespace Galvira.SubWallet.Model 
@@ -54,7 +54,7 @@ namespace Galvira.SubWallet.Model
 			m_sSchemaGUID = aFolderInfo.SchemaGUID;
 			m_nParentOID = aFolderInfo.ParentOID;
 			//
-			if ( aFolderInfo.OID == -1 )
+			if ( aFolderInfo.OID == WalletModel.INVALIDOID )
 				m_nOID = WalletModel.GenerateOID();
 			else
 				m_nOID = aFolderInfo.OID;
@@ -71,24 +71,24 @@ namespace Galvira.SubWallet.Model
 			m_aWallet = aWallet;
 			m_aFolders = aWallet.Folders;
 			//
-			m_nOID = int.Parse( aFolderRecord[ 0 ] );
-			m_nParentOID = int.Parse( aFolderRecord[ 1 ], System.Globalization.CultureInfo.InvariantCulture );
-			m_sName = aFolderRecord[ 2 ];
-			m_sIconName = aFolderRecord[ 3 ];
-			m_nObjectType = (WalletObjectType) int.Parse( aFolderRecord[ 4 ] );
-			m_sSchemaGUID = aFolderRecord[ 5 ];
-			m_sTableGUID = aFolderRecord[ 6 ];
+			m_nOID = int.Parse( aFolderRecord[ WALLETFOLDER_INDEX_FOLDEROID ] );
+			m_nParentOID = int.Parse( aFolderRecord[ WALLETFOLDER_INDEX_PARENTFOLDEROID ], System.Globalization.CultureInfo.InvariantCulture );
+			m_sName = aFolderRecord[ WALLETFOLDER_INDEX_NAME ];
+			m_sIconName = aFolderRecord[ WALLETFOLDER_INDEX_ICONNAME ];
+			m_nObjectType = (WalletObjectType) int.Parse( aFolderRecord[ WALLETFOLDER_INDEX_OBJECTTYPE ] );
+			m_sSchemaGUID = aFolderRecord[ WALLETFOLDER_INDEX_SCHEMAGUID ];
+			m_sTableGUID = aFolderRecord[ WALLETFOLDER_INDEX_TABLEGUID ];
 			//
-			if ( m_nOID == 0 )
+			if ( m_nOID == WalletModel.ROOTFOLDEROID )
 			{
 				// The Root folder is special
-				m_nParentOID = -1;
+				m_nParentOID = WalletModel.INVALIDOID;
 				m_nObjectType = WalletObjectType.Folder;
 			}
-			if ( m_nOID == 1 )
+			if ( m_nOID == WalletModel.HISTORYFOLDEROID )
 			{
 				// The Favorites folder is special
-				m_nParentOID = -1;
+				m_nParentOID = WalletModel.INVALIDOID;
 				m_nObjectType = WalletObjectType.Links;
 			}
 		}
@@ -113,10 +113,10 @@ namespace Galvira.SubWallet.Model
 
 		public WalletFolder GetParent()
 		{
-			if ( m_nParentOID == -1 )
+			if ( m_nParentOID == WalletModel.INVALIDOID )
 				return null;
-			if ( m_nParentOID == 3 ) // Special case for wallet Details folder
-				return( Wallet.GetFolder( 3 ) );
+			if ( m_nParentOID == WalletModel.CATEGORIESFOLDEROID ) // Special case for wallet Details folder
+				return( Wallet.GetFolder( WalletModel.CATEGORIESFOLDEROID ) );
 			return( m_aFolders.GetFolder( m_nParentOID ) );
 		}
 
@@ -231,13 +231,13 @@ namespace Galvira.SubWallet.Model
 			if ( m_nObjectType == WalletObjectType.Links )
 				( (WalletLinkFolder) this ).RemoveDeadLinks();
 
-			if ( m_nParentOID == 3 ) // special case for wallet "Details"
+			if ( m_nParentOID == WalletModel.CATEGORIESFOLDEROID ) // special case for wallet "Details"
 			{
 				List<WalletObject> aLinksList = new List<WalletObject>();
 				var aKeyWallet = this.Wallet as Quatetec.KeychainWallet;
 				if ( aKeyWallet != null )
 				{
-					foreach ( KeychainCategory aEntry in aKeyWallet.Keychain.GetEntriesByCategory( this.Name ) )
+					foreach ( KeychainEntry aEntry in aKeyWallet.Keychain.GetEntriesByCategory( this.Name ) )
 					{
 						int nOID = gfoidl.HashFunktionen.CRC32.GetHash( aEntry.GetGuid() );
 						WalletObject aLinkTarget = aKeyWallet.GetObject( nOID ); 
@@ -266,7 +266,7 @@ namespace Galvira.SubWallet.Model
 			}
 			if ( fSort )
 			{
-				if ( this.OID == 1 ) // Sort by last visited for the "Favorites" folder  
+				if ( this.OID == WalletModel.HISTORYFOLDEROID ) // Sort by last visited for the "Favorites" folder  
 					Array.Sort( aObjectarray, new VisitDateComparer() );
 				else
 					Array.Sort( aObjectarray, WalletObjectNameComparer.Comparer );
@@ -283,7 +283,7 @@ namespace Galvira.SubWallet.Model
 		public IWalletObject[] GetAllContent( bool fIncludeSpecialFolders )
 		{
 			var aWalletObjects = new List<IWalletObject>();
-			if ( fIncludeSpecialFolders && OID == 0 )
+			if ( fIncludeSpecialFolders && OID == WalletModel.ROOTFOLDEROID )
 			{
 				// Give search folder first:
 				WalletLinkFolder aSearchFolder = m_aWallet.SearchFolder;
@@ -305,7 +305,7 @@ namespace Galvira.SubWallet.Model
 			}
 
 			// These are always in alphabetic sorted order:
-			WalletFolder[] aSubFolders = GetAllSubFolders( OID != 0 );
+			WalletFolder[] aSubFolders = GetAllSubFolders( OID != WalletModel.ROOTFOLDEROID );
 			aWalletObjects.AddRange( aSubFolders );
 			WalletObject[] aObjects = GetAllObjects( true );
 			aWalletObjects.AddRange( aObjects );
@@ -418,7 +418,7 @@ namespace Galvira.SubWallet.Model
 			if ( WalletModel.IsMetaFolderOID( m_nOID, false ) )
 				return false;
 
-			if ( aObject.OID == 0 || WalletModel.IsMetaFolderOID( aObject.OID, false ) )
+			if ( aObject.OID == WalletModel.ROOTFOLDEROID || WalletModel.IsMetaFolderOID( aObject.OID, false ) )
 				return false;
 
 			// Handle folder move case:
@@ -473,7 +473,7 @@ namespace Galvira.SubWallet.Model
 			if ( WalletModel.IsMetaFolderOID( m_nOID, false ) )
 				return false;
 
-			if ( aObject.OID == 0 || WalletModel.IsMetaFolderOID( aObject.OID, false ) )
+			if ( aObject.OID == WalletModel.ROOTFOLDEROID || WalletModel.IsMetaFolderOID( aObject.OID, false ) )
 				return false;
 
 			// Handle folder move case:
@@ -546,7 +546,7 @@ namespace Galvira.SubWallet.Model
 			if ( WalletModel.IsMetaFolderOID( m_nOID, false ) )
 				return false;
 
-			if ( aObject.OID == 0 )
+			if ( aObject.OID == WalletModel.ROOTFOLDEROID )
 				return false;
 
 			// Handle folder copy case:
@@ -584,7 +584,7 @@ namespace Galvira.SubWallet.Model
 			if ( WalletModel.IsMetaFolderOID( m_nOID, false ) )
 				return null;
 
-			if ( aObject.OID == 0 )
+			if ( aObject.OID == WalletModel.ROOTFOLDEROID )
 				return null;
 
 			// Handle folder copy case:
@@ -765,7 +765,7 @@ namespace Galvira.SubWallet.Model
 			aWriter.Write( "</H2>" );
 
 			// If this is the root folder, then no parent navigation link
-			if ( m_nOID != 0 )
+			if ( m_nOID != WalletModel.ROOTFOLDEROID )
 			{
 				aWriter.Write( "<div class=\"parent\">" );
 				aWriter.Write( "<a href=\"#" );
@@ -799,7 +799,7 @@ namespace Galvira.SubWallet.Model
 
 				foreach ( WalletFolder aSubFolder in aFolders )
 				{
-					if ( aSubFolder.OID == 1 )
+					if ( aSubFolder.OID == WalletModel.HISTORYFOLDEROID )
 						continue;
 
 					aWriter.Write( "<li>" );
@@ -843,7 +843,7 @@ namespace Galvira.SubWallet.Model
 			// Recurse down the folder hierarchy
 			foreach ( WalletFolder aSubFolder in aFolders )
 			{
-				if ( aSubFolder.OID == 1 )
+				if ( aSubFolder.OID == WalletModel.HISTORYFOLDEROID )
 					continue;
 
 				aSubFolder.ExportHTML( aWriter );
@@ -1023,13 +1023,13 @@ namespace Galvira.SubWallet.Model
 
 		internal void FillRecord( CsvRecord aFolderRecord )
 		{
-			aFolderRecord[ 0 ] = m_nOID.ToString();
-			aFolderRecord[ 1 ] = m_nParentOID.ToString();
-			aFolderRecord[ 2 ] = m_sName;
-			aFolderRecord[ 3 ] = m_sIconName;
-			aFolderRecord[ 4 ] = ( (int) m_nObjectType ).ToString();
-			aFolderRecord[ 5 ] = m_sSchemaGUID;
-			aFolderRecord[ 6 ] = m_sTableGUID;
+			aFolderRecord[ WALLETFOLDER_INDEX_FOLDEROID ] = m_nOID.ToString();
+			aFolderRecord[ WALLETFOLDER_INDEX_PARENTFOLDEROID ] = m_nParentOID.ToString();
+			aFolderRecord[ WALLETFOLDER_INDEX_NAME ] = m_sName;
+			aFolderRecord[ WALLETFOLDER_INDEX_ICONNAME ] = m_sIconName;
+			aFolderRecord[ WALLETFOLDER_INDEX_OBJECTTYPE ] = ( (int) m_nObjectType ).ToString();
+			aFolderRecord[ WALLETFOLDER_INDEX_SCHEMAGUID ] = m_sSchemaGUID;
+			aFolderRecord[ WALLETFOLDER_INDEX_TABLEGUID ] = m_sTableGUID;
 
 		}
 
@@ -1071,7 +1071,7 @@ namespace Galvira.SubWallet.Model
 		/// </summary>
 		private void _Save()
 		{
-			if ( m_nOID != 2 )
+			if ( m_nOID != WalletModel.SEARCHFOLDEROID )
 			{
 				m_aFolders.SetDirty();
 				m_aWallet.FlushFolders();
@@ -1087,7 +1087,7 @@ namespace Galvira.SubWallet.Model
 			if ( nFolderOID == m_nParentOID )
 				return true;
 
-			if ( m_nParentOID == -1 )
+			if ( m_nParentOID == WalletModel.INVALIDOID )
 				return false;
 			WalletFolder aFolder = GetParent();
 			return aFolder != null && aFolder._HaveAncestor( nFolderOID );
@@ -1206,7 +1206,7 @@ namespace Galvira.SubWallet.Model
 		/// </summary>
 		internal static WalletFolder CreateFolder( Wallet aWallet, CsvRecord aFolderRecord )
 		{
-			WalletObjectType nObjectType = (WalletObjectType) Txt.TryParseInt32( aFolderRecord[ 4 ], 0 );
+			WalletObjectType nObjectType = (WalletObjectType) Txt.TryParseInt32( aFolderRecord[ WalletFolder.WALLETFOLDER_INDEX_OBJECTTYPE ], 0 );
 
 			bool bKeyWallet = ( aWallet is Quatetec.KeychainWallet );
 
@@ -1262,8 +1262,8 @@ namespace Galvira.SubWallet.Model
 
 		public WalletFolderInfo()
 		{
-			OID = -1;
-			ParentOID = -1;
+			OID = WalletModel.INVALIDOID;
+			ParentOID = WalletModel.INVALIDOID;
 		}
 
 

@@ -184,7 +184,7 @@ namespace Galvira.SubWallet.Model
 			StreamReader aReader = new StreamReader(aStream, Encoding.UTF8);
 			CsvReader aCsvReader = new CsvReader(aCsvFile, aReader);
 
-			CsvRecord aRecord = new CsvRecord(7);
+			CsvRecord aRecord = new CsvRecord(WalletFolder.WALLETFOLDER_COUNT_VALUES);
 			for (;;)
 			{
 				int nCountRead = aCsvReader.ReadRecord(aRecord);
@@ -227,7 +227,7 @@ namespace Galvira.SubWallet.Model
 			CsvFile      aCsvFile  = new CsvFile() { Asv = true };
 			CsvWriter    aCsvWriter = new CsvWriter(aCsvFile, aWriter);
 
-			CsvRecord aRecord = new CsvRecord(7);
+			CsvRecord aRecord = new CsvRecord(WalletFolder.WALLETFOLDER_COUNT_VALUES);
 
 			foreach (WalletFolder aFolder in m_vaFolders)
 			{

@@ -59,7 +59,7 @@ namespace Galvira.SubWallet.Model
             m_aFolder = aFolder;
             m_nObjectType = nObjectType;
             m_aCsvRecord = new CsvRecord(aFolder.GetCsvTable());
-            m_nOID = -1; // not generated yet; flag to generate when requested
+            m_nOID = WalletModel.INVALIDOID; // not generated yet; flag to generate when requested
             m_fDirty = true;
         }
 
@@ -185,7 +185,7 @@ namespace Galvira.SubWallet.Model
         {
             get
             {
-                if (m_nOID == -1)
+                if (m_nOID == WalletModel.INVALIDOID)
                 {
                     m_nOID = WalletModel.GenerateOID();
                 }
@@ -344,8 +344,8 @@ namespace Galvira.SubWallet.Model
                 return (false);
             }
 
-            int nOID = Txt.TryParseInt32(m_aCsvRecord[0], -1);
-            if (nOID == -1)
+            int nOID = Txt.TryParseInt32(m_aCsvRecord[COLINDEX_OID], WalletModel.INVALIDOID);
+            if (nOID == WalletModel.INVALIDOID)
             {
                 // if the entry doesn't have an OID, give it one
                 nOID = WalletModel.GenerateOID();
@@ -355,7 +355,7 @@ namespace Galvira.SubWallet.Model
                 nOID = WalletModel.GenerateOID();
             }
             m_nOID = nOID;
-            int nUpdateStamp = Txt.TryParseInt32(m_aCsvRecord[1], -1);
+            int nUpdateStamp = Txt.TryParseInt32(m_aCsvRecord[COLINDEX_UPDATESTAMP], -1);
             if (nUpdateStamp < 0)
             {
                 nUpdateStamp = WalletModel.GenerateTimeStamp();
@@ -367,8 +367,8 @@ namespace Galvira.SubWallet.Model
 
         internal void WriteRecord(CsvWriter aCsvWriter)
         {
-            m_aCsvRecord[0] = OID.ToString();
-            m_aCsvRecord[1] = UpdateStamp.ToString();
+            m_aCsvRecord[COLINDEX_OID] = OID.ToString();
+            m_aCsvRecord[COLINDEX_UPDATESTAMP] = UpdateStamp.ToString();
             aCsvWriter.WriteRecord(m_aCsvRecord);
             m_fDirty = false;
         }
@@ -377,11 +377,11 @@ namespace Galvira.SubWallet.Model
         {
             WalletSchema aSchema = m_aFolder.GetSchema();
             CsvRecord aMigratedRecord = new CsvRecord(m_aFolder.GetCsvTable());
-            aMigratedRecord[0] = m_aCsvRecord[0];
-            aMigratedRecord[1] = m_aCsvRecord[1];
-            aMigratedRecord[2] = m_aCsvRecord[2];
-            aMigratedRecord[3] = m_aCsvRecord[3];
-            aMigratedRecord[4] = m_aCsvRecord[4];
+            aMigratedRecord[COLINDEX_OID] = m_aCsvRecord[COLINDEX_OID];
+            aMigratedRecord[COLINDEX_UPDATESTAMP] = m_aCsvRecord[COLINDEX_UPDATESTAMP];
+            aMigratedRecord[COLINDEX_NAME] = m_aCsvRecord[COLINDEX_NAME];
+            aMigratedRecord[COLINDEX_ICONNAME] = m_aCsvRecord[COLINDEX_ICONNAME];
+            aMigratedRecord[COLINDEX_NOTES] = m_aCsvRecord[COLINDEX_NOTES];
             foreach (WalletSchemaField aField in aSchema.Fields)
             {
                 if (aField.Type != WalletFieldType.SubHeader)
