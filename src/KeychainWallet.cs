@@ -29,8 +29,6 @@ namespace Quatetec
         public KeychainWalletRecordObject(KeychainWalletRecordFolder aFolder, GenericEntry entry) : base(aFolder)
         {
             m_entry = entry;
-            gfoidl.HashFunktionen.CRC32.CRC32OfString(m_entry.GetGuid());
-            
             // Our "object ID" is simply a 32-bit CRC of the GUID.
             m_nOID = gfoidl.HashFunktionen.CRC32.GetHash(m_entry.GetGuid());
         }
@@ -268,8 +266,6 @@ namespace Quatetec
         public KeychainWalletObject(WalletFolder aFolder, KeychainWallet wallet, GenericEntry entry)
         {
             m_entry = entry;
-            gfoidl.HashFunktionen.CRC32.CRC32OfString(m_entry.GetGuid());
-            
             // Our "object ID" is simply a 32-bit CRC of the GUID.
             m_nOID = gfoidl.HashFunktionen.CRC32.GetHash(m_entry.GetGuid());
             m_aFolder = aFolder;
@@ -358,8 +354,6 @@ namespace Quatetec
                 return null;
 
             ArrayList aList = new ArrayList(aSchema.Fields.Count);
-
-            m_entry.Open(false);
 
             m_entry.Open(false);
 
@@ -464,7 +458,7 @@ namespace Quatetec
         {
             (m_aFolders as KeychainWalletFolders).Read(m_aKeychain);
 
-            m_aRootFolder = m_aFolders.GetFolder(0);
+            m_aRootFolder = m_aFolders.GetFolder(WalletModel.ROOTFOLDEROID);
         }
 
 
@@ -496,7 +490,7 @@ namespace Quatetec
                 folderInfo.IconName = "Categories.ico";
                 folderInfo.ObjectType = WalletObjectType.Table;
                 folderInfo.OID = 20 + i;
-                folderInfo.ParentOID = 3;
+                folderInfo.ParentOID = WalletModel.CATEGORIESFOLDEROID;
 
                 WalletLinkFolder folder = new WalletLinkFolder(this, folderInfo);
 

@@ -21,7 +21,6 @@ namespace Galvira.SubWallet.Model
 		}
 
 		public WalletIconInfo (string sIconName)
-
 		{
 			IconName = sIconName;
 		}
