@@ -480,7 +480,7 @@ namespace Galvira
 
             this.m_sFileName = GetFileName(m_aInfo.WalletName, m_tsCreated);
 
-                App.Singleton.Logging.Log("Container: CreateFile " + m_sFileName);
+            App.Singleton.Logging.Log("Container: CreateFile " + m_sFileName);
 
             string sNewFilePath = Path.GetDirectoryName(m_aInfo.FilePath);
             sNewFilePath = Path.Combine(sNewFilePath, this.FileName);

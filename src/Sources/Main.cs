@@ -23,7 +23,7 @@ namespace Galvira
 
         static KeychainInfo g_aKeychainInfo = null;
 
-          public static readonly Guid WALLETTYPEGUID = new Guid("00000000-0000-0000-0000-000000000000");
+        public static readonly Guid WALLETTYPEGUID = new Guid("00000000-0000-0000-0000-000000000000");
         public const string WALLETSUFFIX = ".wlt";        // don't localize!
         public const string WALLETDEFAULTNAME = "Wallet";  // don't localize!
 
